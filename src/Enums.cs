@@ -117,3 +117,14 @@ namespace SolveVio
         ModeUSB_Data
     }
 }
+
+namespace SolveVio.Enums
+{
+    /// <summary>
+    /// Equalizer band types; PEQ is the default band type.
+    /// </summary>
+    public enum EqType
+    {
+        PEQ = 4
+    }
+}

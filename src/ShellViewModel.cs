@@ -720,7 +720,7 @@ namespace SolveVio
                 else if (_model == 11)
                     ShowPageD2(InitParamBuf, null);
                 else
-                    this.ActivateItem(null);
+                    this.ActivateItemAsync(null);
             }
             else
             {
@@ -747,7 +747,7 @@ namespace SolveVio
                 else if (_model == 11)
                     ShowPageD2(null, null);
                 else
-                    this.ActivateItem(null);
+                    this.ActivateItemAsync(null);
             }
             // Device controls are shown only when there is a page and the device is open.
             if (this.ActiveItem != null && usb.Ready() == true)
@@ -991,7 +991,7 @@ namespace SolveVio
                 SPIKE4818 = new SolveVio.Modules.SPIKE4818ViewModel();
             // The handler is attached after construction, so values set in the constructor don't
             // mark the preset as changed.
-            this.ActivateItem(SPIKE4818);
+            this.ActivateItemAsync(SPIKE4818);
             SPIKE4818.PropertyChanged += SPIKE4818_PropertyChanged;
         }
 
@@ -1003,7 +1003,7 @@ namespace SolveVio
                 SPIKE4815 = new SolveVio.Modules.SPIKE4815ViewModel(preset);
             else
                 SPIKE4815 = new SolveVio.Modules.SPIKE4815ViewModel();
-            this.ActivateItem(SPIKE4815);
+            this.ActivateItemAsync(SPIKE4815);
             SPIKE4815.PropertyChanged += SPIKE4815_PropertyChanged;
         }
 
@@ -1015,7 +1015,7 @@ namespace SolveVio
                 SPIKE3812 = new SolveVio.Modules.SPIKE3812ViewModel(preset);
             else
                 SPIKE3812 = new SolveVio.Modules.SPIKE3812ViewModel();
-            this.ActivateItem(SPIKE3812);
+            this.ActivateItemAsync(SPIKE3812);
             SPIKE3812.PropertyChanged += SPIKE3812_PropertyChanged;
         }
 
@@ -1027,7 +1027,7 @@ namespace SolveVio
                 SPIKE3610 = new SolveVio.Modules.SPIKE3610ViewModel(preset);
             else
                 SPIKE3610 = new SolveVio.Modules.SPIKE3610ViewModel();
-            this.ActivateItem(SPIKE3610);
+            this.ActivateItemAsync(SPIKE3610);
             SPIKE3610.PropertyChanged += SPIKE3610_PropertyChanged;
         }
 
@@ -1039,7 +1039,7 @@ namespace SolveVio
                 T141 = new SolveVio.Modules.T141ViewModel(preset);
             else
                 T141 = new SolveVio.Modules.T141ViewModel();
-            this.ActivateItem(T141);
+            this.ActivateItemAsync(T141);
             T141.PropertyChanged += T141_PropertyChanged;
         }
 
@@ -1051,7 +1051,7 @@ namespace SolveVio
                 MAGICSET2100 = new SolveVio.Modules.MAGICSET2100ViewModel(preset);
             else
                 MAGICSET2100 = new SolveVio.Modules.MAGICSET2100ViewModel();
-            this.ActivateItem(MAGICSET2100);
+            this.ActivateItemAsync(MAGICSET2100);
             MAGICSET2100.PropertyChanged += MAGICSET2100_PropertyChanged;
         }
 
@@ -1063,7 +1063,7 @@ namespace SolveVio
                 T122 = new SolveVio.Modules.T122ViewModel(preset);
             else
                 T122 = new SolveVio.Modules.T122ViewModel();
-            this.ActivateItem(T122);
+            this.ActivateItemAsync(T122);
             T122.PropertyChanged += T122_PropertyChanged;
         }
 
@@ -1075,7 +1075,7 @@ namespace SolveVio
                 CLASSICSET2100 = new SolveVio.Modules.CLASSICSET2100ViewModel(preset);
             else
                 CLASSICSET2100 = new SolveVio.Modules.CLASSICSET2100ViewModel();
-            this.ActivateItem(CLASSICSET2100);
+            this.ActivateItemAsync(CLASSICSET2100);
             CLASSICSET2100.PropertyChanged += CLASSICSET2100_PropertyChanged;
         }
 
@@ -1087,7 +1087,7 @@ namespace SolveVio
                 PS182 = new SolveVio.Modules.PS182ViewModel(preset);
             else
                 PS182 = new SolveVio.Modules.PS182ViewModel();
-            this.ActivateItem(PS182);
+            this.ActivateItemAsync(PS182);
             PS182.PropertyChanged += PS182_PropertyChanged;
         }
 
@@ -1099,7 +1099,7 @@ namespace SolveVio
                 NX183 = new SolveVio.Modules.NX183ViewModel(preset);
             else
                 NX183 = new SolveVio.Modules.NX183ViewModel();
-            this.ActivateItem(NX183);
+            this.ActivateItemAsync(NX183);
             NX183.PropertyChanged += NX183_PropertyChanged;
         }
 
@@ -1111,7 +1111,7 @@ namespace SolveVio
                 D2 = new SolveVio.Modules.D2ViewModel(preset);
             else
                 D2 = new SolveVio.Modules.D2ViewModel();
-            this.ActivateItem(D2);
+            this.ActivateItemAsync(D2);
             D2.PropertyChanged += D2_PropertyChanged;
         }
 
@@ -1160,12 +1160,12 @@ namespace SolveVio
         }
 
         /// <summary>
-        /// Stopping the timer after the error limits the abort to one message per timeout.
+        /// The timer is stopped before the modal error message, so one timeout gives one message.
         /// </summary>
         private void dispatcherTimer_Tick(object sender, EventArgs e)
         {
-            ErrorUpdate();
             dispatcherTimer.Stop();
+            ErrorUpdate();
         }
 
         #endregion

@@ -1,12 +1,11 @@
 using UsbLibrary;
-using SollaRa.Audio.Components;
-using SollaRa.Audio.Components.ViewModels;
+using ParkAudio.Audio.Components;
+using ParkAudio.Audio.Components.ViewModels;
 using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Forms;
 using System.Collections.Generic;
-using SollaRa.Audio.Components.Infrastructure;
 using Caliburn.Micro;
 
 namespace SolveVio.Modules

@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using Caliburn.Micro;
-using SollaRa.Audio.Components.ViewModels;
-using SollaRa.Audio.Components;
+using ParkAudio.Audio.Components.ViewModels;
+using ParkAudio.Audio.Components;
 
 namespace SolveVio.Modules
 {

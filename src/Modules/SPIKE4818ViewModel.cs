@@ -1173,7 +1173,7 @@ namespace SolveVio.Modules
                 // goes out even when PinkNoise already held the minimum.
                 _pinknoiseChanged = true;
             }
-            else if (_input_source == (int)Sources.PINKNOISE)
+            else if (_input_source == (int)InputSourceType.PINKNOISE)
             {
                 MasterGainPanel = Visibility.Hidden;
                 PinkNoisePanel = Visibility.Visible;

@@ -6,7 +6,6 @@ using System.Windows;
 using Caliburn.Micro;
 using ParkAudio.Audio.Components;
 using ParkAudio.Audio.Components.ViewModels;
-using SolveVio.Events;
 using SolveVio.Enums;
 
 namespace SolveVio.Modules
@@ -1170,7 +1169,7 @@ namespace SolveVio.Modules
 		/// </summary>
 		protected virtual void OnInputSourceChanged()
 		{
-			if (_input_source == (int)InputSourceType.MASTER)
+			if (_input_source == (int)InputSourceType.ANALOG)
 			{
 				MasterGainPanel = Visibility.Visible;
 				PinkNoisePanel = Visibility.Hidden;
