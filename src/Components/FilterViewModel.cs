@@ -29,10 +29,8 @@ namespace ParkAudio.Audio.Components.ViewModels
             get { return _state; }
             set
             {
-                if (_state == value)
-                    return;
-                _state = value;
-                OnFilterChanged(nameof(State));
+                if (Set(ref _state, value))
+                    OnFilterChanged();
             }
         }
 
@@ -41,10 +39,8 @@ namespace ParkAudio.Audio.Components.ViewModels
             get { return _type; }
             set
             {
-                if (_type == value)
-                    return;
-                _type = value;
-                OnFilterChanged(nameof(Type));
+                if (Set(ref _type, value))
+                    OnFilterChanged();
             }
         }
 
@@ -53,10 +49,8 @@ namespace ParkAudio.Audio.Components.ViewModels
             get { return _freq; }
             set
             {
-                if (_freq == value)
-                    return;
-                _freq = value;
-                OnFilterChanged(nameof(Freq));
+                if (Set(ref _freq, value))
+                    OnFilterChanged();
             }
         }
 
@@ -65,10 +59,8 @@ namespace ParkAudio.Audio.Components.ViewModels
             get { return _boost; }
             set
             {
-                if (_boost == value)
-                    return;
-                _boost = value;
-                OnFilterChanged(nameof(Boost));
+                if (Set(ref _boost, value))
+                    OnFilterChanged();
             }
         }
 
@@ -77,16 +69,13 @@ namespace ParkAudio.Audio.Components.ViewModels
             get { return _q; }
             set
             {
-                if (_q == value)
-                    return;
-                _q = value;
-                OnFilterChanged(nameof(Q));
+                if (Set(ref _q, value))
+                    OnFilterChanged();
             }
         }
 
-        protected virtual void OnFilterChanged(string propertyName)
+        protected virtual void OnFilterChanged()
         {
-            NotifyOfPropertyChange(propertyName);
             AudioFilterChanged?.Invoke(this, new AudioFilterChangedEventArgs());
         }
     }
