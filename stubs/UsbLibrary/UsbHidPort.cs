@@ -1,5 +1,5 @@
 // Replaces the UsbLibrary HID component: a small port written from ShellViewModel's calls,
-// handing the HID work on to HidSharp.
+// handing the HID work on to HidSharp. The SOLVEVIO_DEVICE setting opens DeviceStandIn instead.
 using HidSharp;
 using System;
 using System.IO;
@@ -33,6 +33,7 @@ namespace UsbLibrary
 
         private HidDevice device;
         private HidStream stream;
+        private DeviceStandIn standIn;
         private SynchronizationContext context;
 
         public int VendorId { get; set; }
@@ -49,25 +50,32 @@ namespace UsbLibrary
 
         public bool Ready()
         {
-            return stream != null;
+            return stream != null || standIn != null;
         }
 
         /// <summary>
-        /// Does nothing when the port is already open or no such device is present.
+        /// Does nothing when the port is already open or no such device is present. When the
+        /// SOLVEVIO_DEVICE setting names a model, the stand-in for that model opens instead.
         /// </summary>
         public void Open(bool raiseArrived)
         {
-            if (stream != null)
+            if (Ready())
                 return;
-            HidDevice found = DeviceList.Local.GetHidDeviceOrNull(VendorId, ProductId);
-            HidStream opened;
-            if (found == null || !found.TryOpen(out opened))
-                return;
-            device = found;
-            stream = opened;
-            stream.ReadTimeout = Timeout.Infinite;
-            int length = device.GetMaxInputReportLength();
-            new Thread(() => ReadReports(opened, length)) { IsBackground = true }.Start();
+            string standInName = Environment.GetEnvironmentVariable("SOLVEVIO_DEVICE");
+            if (standInName != null)
+                standIn = new DeviceStandIn(standInName, Raise);
+            else
+            {
+                HidDevice found = DeviceList.Local.GetHidDeviceOrNull(VendorId, ProductId);
+                HidStream opened;
+                if (found == null || !found.TryOpen(out opened))
+                    return;
+                device = found;
+                stream = opened;
+                stream.ReadTimeout = Timeout.Infinite;
+                int length = device.GetMaxInputReportLength();
+                new Thread(() => ReadReports(opened, length)) { IsBackground = true }.Start();
+            }
             if (raiseArrived)
                 OnSpecifiedDeviceArrived?.Invoke(this, EventArgs.Empty);
         }
@@ -83,7 +91,7 @@ namespace UsbLibrary
                 {
                     byte[] data = new byte[length];
                     source.Read(data);
-                    context.Post(_ => OnDataRecieved?.Invoke(this, new DataRecievedEventArgs(data)), null);
+                    Raise(data);
                 }
             }
             catch (IOException)
@@ -91,28 +99,39 @@ namespace UsbLibrary
             }
         }
 
+        private void Raise(byte[] data)
+        {
+            context.Post(_ => OnDataRecieved?.Invoke(this, new DataRecievedEventArgs(data)), null);
+        }
+
         public void Close()
         {
             stream?.Close();
             stream = null;
+            standIn?.Close();
+            standIn = null;
         }
 
         public void GetInfoStrings(ref string manufacturer, ref string product)
         {
-            manufacturer = device.GetManufacturer();
-            product = device.GetProductName();
+            manufacturer = standIn != null ? "Stand-in" : device.GetManufacturer();
+            product = standIn != null ? standIn.Name : device.GetProductName();
         }
 
         public void WriteFeatureReport(int reportId, byte[] data, ref byte[] outData)
         {
             outData[0] = (byte)reportId;
             Array.Copy(data, 0, outData, 1, Math.Min(data.Length, outData.Length - 1));
-            stream.SetFeature(outData);
+            if (standIn != null)
+                standIn.Receive(outData);
+            else
+                stream.SetFeature(outData);
         }
 
         /// <summary>
         /// On WM_DEVICECHANGE, an open port whose device is gone closes and raises removal; a
-        /// closed port tries to open, which raises arrival when the device is there.
+        /// closed port tries to open, which raises arrival when the device is there. The stand-in
+        /// leaves stream null, so it is never closed here.
         /// </summary>
         public void ParseMessages(ref Message m)
         {
