@@ -479,7 +479,7 @@ namespace SolveVio
                 // The offset advances by the bytes actually copied. After the short final chunk it
                 // equals UpdateBuff.Length, so the next acknowledgement takes the done branch.
                 UpdateBuffCount += size;
-                ProgressValue += UpdatePacketSize;
+                ProgressValue += size;
             }
             else
             {

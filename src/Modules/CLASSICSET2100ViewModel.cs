@@ -254,8 +254,8 @@ namespace SolveVio.Modules
         /// Reads the fixed 48-byte layout that GetAllParam writes: model, version, mode, config,
         /// delays SYS, SUB, SAT, volumes SYS, SUB, SAT, then five 7-byte EQ bands. A shorter buffer
         /// makes the indexing throw. Fields are written directly, bypassing the setters, so no
-        /// change flags are raised and no notifications fire. Filters are appended, so _filters
-        /// must start empty for the bands to land at indexes 0 to 4.
+        /// change flags are raised and no notifications fire. _filters is cleared first, so the
+        /// bands land at indexes 0 to 4.
         /// </summary>
         public void SetAllParam(byte[] buffer)
         {
@@ -284,6 +284,7 @@ namespace SolveVio.Modules
             counter += VOLUME_SIZE;
             // Each band's fields sit at fixed offsets from counter: state at +0, type at +1,
             // frequency at +2 and +3, boost at +4 and +5, Q at +6.
+            _filters.Clear();
             _filters.Add(new FilterViewModel(SetEQ_State(buffer, counter), SetEQ_Type(buffer, counter + 1), SetEQ_Freq(buffer, counter + 2), SetEQ_Boost(buffer, counter + 4), SetEQ_Q(buffer, counter + 6)));
             counter += EQ_SIZE;
             _filters.Add(new FilterViewModel(SetEQ_State(buffer, counter), SetEQ_Type(buffer, counter + 1), SetEQ_Freq(buffer, counter + 2), SetEQ_Boost(buffer, counter + 4), SetEQ_Q(buffer, counter + 6)));

@@ -167,7 +167,6 @@ namespace SolveVio.Modules
             this._filters = new System.Collections.Generic.List<ParkAudio.Audio.Components.IFilter>();
             this._channel = new ParkAudio.Audio.Components.ViewModels.ChannelViewModel();
 
-            // _filters must still be empty here, because SetAllParam appends five bands.
             this.SetAllParam(buffer);
             this._channel.Filters = this._filters;
 
@@ -610,9 +609,9 @@ namespace SolveVio.Modules
             this._volume_sat = this.SetVolume(buffer, index);
             index += VOLUME_SIZE;
 
-            // Bands are appended, not replaced, so _filters must be empty on entry; the
-            // byte-buffer constructor passes an empty list. Within a band, state is at +0, type at
-            // +1, frequency at +2 and +3, boost at +4 and +5, and Q at +6.
+            // _filters is cleared first, so the bands land at indexes 0 to 4. Within a band, state
+            // is at +0, type at +1, frequency at +2 and +3, boost at +4 and +5, and Q at +6.
+            this._filters.Clear();
             this._filters.Add(new ParkAudio.Audio.Components.ViewModels.FilterViewModel(this.SetEQ_State(buffer, index), this.SetEQ_Type(buffer, index + 1), this.SetEQ_Freq(buffer, index + 2), this.SetEQ_Boost(buffer, index + 4), this.SetEQ_Q(buffer, index + 6)));
             index += EQ_SIZE;
 

@@ -418,8 +418,8 @@ namespace SolveVio.Modules
         /// Reads the layout GetAllParam writes. Model is at 0, version at 1, mode at 2 and config
         /// at 3. Delays SYS, SUB and SAT are at 4 to 6, volumes SYS, SUB and SAT are 2-byte pairs
         /// at 7 to 12, and five 7-byte EQ blocks fill 13 to 47. The buffer must hold at least 48
-        /// bytes or indexing throws. Bands are appended, so _filters must start empty; the buffer
-        /// constructor passes a fresh list.
+        /// bytes or indexing throws. _filters is cleared first, so the bands land
+        /// at indexes 0 to 4.
         /// </summary>
         public void SetAllParam(byte[] buffer)
         {
@@ -458,6 +458,7 @@ namespace SolveVio.Modules
             counter += VOLUME_SIZE;
 
             //EQ
+            _filters.Clear();
             _filters.Add(new FilterViewModel(SetEQ_State(buffer, counter),
                                              SetEQ_Type(buffer, counter + 1),
                                              SetEQ_Freq(buffer, counter + 2),

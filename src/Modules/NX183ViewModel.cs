@@ -322,7 +322,7 @@ namespace SolveVio.Modules
             this._delay_sat = new DelayViewModel("SAT", 0f, 2f);
             this._delay_sub = new DelayViewModel("SUB", 0f, 2f);
 
-            // Left empty because SetAllParam appends the five bands to it.
+            // SetAllParam fills it with the five bands.
             this._filters = new List<IFilter>();
             this._channel = new ChannelViewModel();
 
@@ -411,8 +411,9 @@ namespace SolveVio.Modules
             this._volume_sat = SetVolume(buffer, count);
             count += VOLUME_SIZE;
 
-            // Appends, so the list must be empty for bands 1–5 to land at indexes 0–4. Within a
+            // The list is cleared first, so bands 1–5 land at indexes 0–4. Within a
             // band, state is at +0, type at +1, frequency at +2..3, boost at +4..5 and Q at +6.
+            _filters.Clear();
             _filters.Add(new FilterViewModel(
                     SetEQ_State(buffer, count), 
                     SetEQ_Type(buffer, count + 1), 

@@ -432,8 +432,8 @@ namespace SolveVio.Modules
             this._volume_sat = SetVolume(buffer, counter); counter = counter + VOLUME_SIZE;
 
             // Offsets inside each 7-byte band: state +0, type +1, freq +2..+3, boost +4..+5, Q +6.
-            // Bands are appended, so they land at indices 0-4 only when _filters starts empty, as
-            // in the byte[] constructor.
+            // _filters is cleared first, so the bands land at indices 0-4.
+            this._filters.Clear();
             this._filters.Add(new FilterViewModel(SetEQ_State(buffer, counter), SetEQ_Type(buffer, counter + 1), SetEQ_Freq(buffer, counter + 2), SetEQ_Boost(buffer, counter + 4), SetEQ_Q(buffer, counter + 6))); counter = counter + EQ_SIZE;
             this._filters.Add(new FilterViewModel(SetEQ_State(buffer, counter), SetEQ_Type(buffer, counter + 1), SetEQ_Freq(buffer, counter + 2), SetEQ_Boost(buffer, counter + 4), SetEQ_Q(buffer, counter + 6))); counter = counter + EQ_SIZE;
             this._filters.Add(new FilterViewModel(SetEQ_State(buffer, counter), SetEQ_Type(buffer, counter + 1), SetEQ_Freq(buffer, counter + 2), SetEQ_Boost(buffer, counter + 4), SetEQ_Q(buffer, counter + 6))); counter = counter + EQ_SIZE;

@@ -377,6 +377,7 @@ namespace SolveVio.Modules
 
             // Offsets within one EQ block are +0 state, +1 type, +2..3 frequency, +4..5 boost and
             // +6 Q. They must match the byte order produced by GetEQ.
+            _filters.Clear();
             _filters.Add(new FilterViewModel(SetEQ_State(buffer, counter), SetEQ_Type(buffer, counter + 1), SetEQ_Freq(buffer, counter + 2), SetEQ_Boost(buffer, counter + 4), SetEQ_Q(buffer, counter + 6)));
             counter += EQ_SIZE;
             _filters.Add(new FilterViewModel(SetEQ_State(buffer, counter), SetEQ_Type(buffer, counter + 1), SetEQ_Freq(buffer, counter + 2), SetEQ_Boost(buffer, counter + 4), SetEQ_Q(buffer, counter + 6)));

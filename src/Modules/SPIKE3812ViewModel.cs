@@ -439,6 +439,7 @@ namespace SolveVio.Modules
 
             // EQ1 starts at offset 13 (4 + 3 + 6). Within each seven-byte band: state at +0, type
             // at +1, frequency at +2 and +3, boost at +4 and +5, Q at +6.
+            _filters.Clear();
             _filters.Add(new FilterViewModel(
                 SetEQ_State(buffer, counter), 
                 SetEQ_Type(buffer, counter + 1), 

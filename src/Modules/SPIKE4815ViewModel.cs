@@ -453,8 +453,9 @@ namespace SolveVio.Modules
       _volume_sat = SetVolume(buffer, buf_pos);
       buf_pos += VOLUME_SIZE;
 
-      // This appends rather than replaces, and the buffer constructor relies on an empty list so
-      // these become indexes 0 to 4. Offsets +1, +2, +4 and +6 follow the GetEQ field order.
+      // The list is cleared first, so these become indexes 0 to 4. Offsets +1, +2, +4 and +6
+      // follow the GetEQ field order.
+      _filters.Clear();
       _filters.Add(new FilterViewModel(SetEQ_State(buffer, buf_pos),
                                         SetEQ_Type(buffer, buf_pos + 1),
                                         SetEQ_Freq(buffer, buf_pos + 2),

@@ -379,10 +379,9 @@ namespace SolveVio.Modules
             counter += VOLUME_SIZE;
             _volume_sat = SetVolume(buffer, counter);
             counter += VOLUME_SIZE;
-            // Appends five filters, so _filters must be empty beforehand; on a list that already
-            // holds filters, indices 0 to 4 keep the earlier ones and the values read here go
-            // unused. Each EQ record is 7 bytes: state, type, frequency high and low, boost high
-            // and low, Q.
+            // Clears _filters and adds five filters at indices 0 to 4. Each EQ record is 7 bytes:
+            // state, type, frequency high and low, boost high and low, Q.
+            _filters.Clear();
             _filters.Add(new FilterViewModel(
                 SetEQ_State(buffer, counter), 
                 SetEQ_Type(buffer, counter + 1), 

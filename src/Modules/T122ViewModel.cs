@@ -343,7 +343,7 @@ namespace SolveVio.Modules
 			_delay_sat = new DelayViewModel("SAT", 0, 2);
 			_delay_sub = new DelayViewModel("SUB", 0, 2);
 
-			// Left empty because SetAllParam appends the five bands.
+			// SetAllParam fills it with the five bands.
 			_filters = new List<IFilter>();
 
 			_channel = new ChannelViewModel();
@@ -443,6 +443,7 @@ namespace SolveVio.Modules
 			_volume_sat = SetVolume(buffer, counter);
 			counter += VOLUME_SIZE;
 
+			_filters.Clear();
 			_filters.Add(new FilterViewModel(SetEQ_State(buffer, counter), SetEQ_Type(buffer, counter + 1), SetEQ_Freq(buffer, counter + 2), SetEQ_Boost(buffer, counter + 4), SetEQ_Q(buffer, counter + 6)));
 			counter += EQ_SIZE;
 

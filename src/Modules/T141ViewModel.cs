@@ -334,7 +334,7 @@ namespace SolveVio.Modules
             _delay_sys = new DelayViewModel("SYS", 0, 7);
             _delay_sat = new DelayViewModel("SAT", 0, 2);
             _delay_sub = new DelayViewModel("SUB", 0, 2);
-            // Starts empty because SetAllParam appends the five bands read from the buffer. They
+            // SetAllParam fills it with the five bands read from the buffer. They
             // must sit at indices 0 to 4 before the handlers below are attached.
             _filters = new List<IFilter>();
             _channel = new ChannelViewModel();
@@ -432,9 +432,9 @@ namespace SolveVio.Modules
             _volume_sat = SetVolume(buffer, j);
             j += VOLUME_SIZE;
 
-            // Appends rather than replaces, so _filters is expected to be empty and the bands land
-            // at indices 0 to 4. A band at offset j holds state, type, frequency (2 bytes), boost
-            // (2 bytes) and Q.
+            // _filters is cleared first, so the bands land at indices 0 to 4. A band at offset j
+            // holds state, type, frequency (2 bytes), boost (2 bytes) and Q.
+            _filters.Clear();
             _filters.Add(new FilterViewModel(SetEQ_State(buffer, j), SetEQ_Type(buffer, j+1), SetEQ_Freq(buffer, j+2), SetEQ_Boost(buffer, j+4), SetEQ_Q(buffer, j+6)));
             j += EQ_SIZE;
             _filters.Add(new FilterViewModel(SetEQ_State(buffer, j), SetEQ_Type(buffer, j + 1), SetEQ_Freq(buffer, j + 2), SetEQ_Boost(buffer, j + 4), SetEQ_Q(buffer, j + 6)));
