@@ -82,8 +82,8 @@ namespace SolveVio
         #region Paramaters USB
 
         private const byte USB_ReportLength = 63;
-        byte[] usb_SendBufer = new byte[63];
-        byte[] usb_ReceiveBufer = new byte[63];
+        byte[] usb_SendBufer = new byte[USB_ReportLength];
+        byte[] usb_ReceiveBufer = new byte[USB_ReportLength];
         private byte[] InitParamBuf;
 
         #endregion
@@ -94,28 +94,28 @@ namespace SolveVio
         {
             set
             {
-                if (_deviceControlsVisibility == value)
+                if (_waitPanelVisibility == value)
                     return;
 
-                _deviceControlsVisibility = value;
+                _waitPanelVisibility = value;
                 NotifyOfPropertyChange(() => WaitPanelVisibility);
             }
             get 
             { 
-                return _deviceControlsVisibility; 
+                return _waitPanelVisibility; 
             }
             
         }
 
         public Visibility DevisceControlsVisibility
         {
-            get { return _waitPanelVisibility; }
+            get { return _deviceControlsVisibility; }
             set
             {
-                if (_waitPanelVisibility == value)
+                if (_deviceControlsVisibility == value)
                     return;
 
-                _waitPanelVisibility = value;
+                _deviceControlsVisibility = value;
                 NotifyOfPropertyChange(() => DevisceControlsVisibility);
             }
         }
@@ -156,8 +156,8 @@ namespace SolveVio
 
 
         private int _progressValueMax = 100;
-        private Visibility _waitPanelVisibility = Visibility.Hidden;
         private Visibility _deviceControlsVisibility = Visibility.Hidden;
+        private Visibility _waitPanelVisibility = Visibility.Hidden;
 
         /// <summary>
         /// Only an actual change refreshes the title, adding or removing the "*".
@@ -303,10 +303,9 @@ namespace SolveVio
                 }
                 else if (type == PackageType.USB_PRESET)
                 {
-                    int index = args.data[3];
                     byte[] tmp = new byte[UpdatePacketSize];
                     Array.Copy(args.data, 4, tmp, 0, tmp.Length);
-                    usb_PresetRecieve((byte)index, tmp);
+                    usb_PresetRecieve(args.data[3], tmp);
                     Thread.Sleep(100);
                     if (_ModeUSB != ModeUSB.ModeUSB_Scan)
                     {
@@ -316,7 +315,6 @@ namespace SolveVio
                 }
                 else if (type == PackageType.USB_PRESETNAME)
                 {
-                    int index = args.data[3];
                     // A preset name is always 10 bytes.
                     byte[] tmp = new byte[10];
                     Array.Copy(args.data, 4, tmp, 0, tmp.Length);
@@ -353,8 +351,7 @@ namespace SolveVio
                 {
                     // The version arrives as tenths in one byte, so 14 becomes 1.4. DevVersion
                     // stays 0 until the device reports one.
-                    int TmpVersion = args.data[4];
-                    DevVersion = TmpVersion / 10.0;
+                    DevVersion = args.data[4] / 10.0;
                     if (_ModeUSB == ModeUSB.ModeUSB_Init)
                         usb_PresetNameInit();
                 }
@@ -369,33 +366,32 @@ namespace SolveVio
         /// </summary>
         public void usb_DataRecieve(byte[] data)
         {
-            InitParamBuf = null;
             InitParamBuf = data;
             if (usb.Ready())
             {
                 usb.GetInfoStrings(ref Manufacturer, ref DevName);
                 if (DevName == "SPIKE4818")
-                    Model = 1;
+                    Model = (int)ModelType.SPIKE4818;
                 else if (DevName == "SPIKE4815")
-                    Model = 2;
+                    Model = (int)ModelType.SPIKE4815;
                 else if (DevName == "SPIKE3812")
-                    Model = 3;
+                    Model = (int)ModelType.SPIKE3812;
                 else if (DevName == "SPIKE3610")
-                    Model = 4;
+                    Model = (int)ModelType.SPIKE3610;
                 else if (DevName == "T141")
-                    Model = 5;
+                    Model = (int)ModelType.T141;
                 else if (DevName == "MAGICSET2100")
-                    Model = 6;
+                    Model = (int)ModelType.MAGICSET2100;
                 else if (DevName == "T122")
-                    Model = 7;
+                    Model = (int)ModelType.T122;
                 else if (DevName == "CLASSICSET2100")
-                    Model = 8;
+                    Model = (int)ModelType.CLASSICSET2100;
                 else if (DevName == "PS182")
-                    Model = 9;
+                    Model = (int)ModelType.PS182;
                 else if (DevName == "NX183")
-                    Model = 10;
+                    Model = (int)ModelType.NX183;
                 else if (DevName == "D2")
-                    Model = 11;
+                    Model = (int)ModelType.D2;
 
                 DevModel = (ModelType)Model;
             }
@@ -442,8 +438,8 @@ namespace SolveVio
             byte[] param = CheckParameters((ModelType)Model);
             if (param != null)
             {
-                Array.Clear(usb_SendBufer, 0, 63);
-                usb_SendBufer[0] = 2;        //USB_PARAM
+                Array.Clear(usb_SendBufer, 0, USB_ReportLength);
+                usb_SendBufer[0] = (byte)PackageType.USB_PARAM;
                 usb_SendBufer[1] = 0;        //Reserve
                 usb_SendBufer[2] = 0;        //Reserve
                 Array.Copy(param, 0, usb_SendBufer, 3, param.Length);
@@ -465,11 +461,11 @@ namespace SolveVio
                 // wait for one acknowledgement, not the whole transfer; if it fires, the update is
                 // aborted with an error.
                 dispatcherTimer.Stop();
-                Array.Clear(usb_SendBufer, 0, 63);
+                Array.Clear(usb_SendBufer, 0, USB_ReportLength);
                 int size = UpdateBuff.Length - UpdateBuffCount;
                 if (size > UpdatePacketSize)
                     size = UpdatePacketSize;
-                usb_SendBufer[0] = 3;        //USB_DATA
+                usb_SendBufer[0] = (byte)PackageType.USB_UDATE;
                 //Size
                 usb_SendBufer[1] = (byte)((size & 0xFF00) >> 8);    //Size
                 usb_SendBufer[2] = (byte)(size & 0x00FF);           //Size
@@ -491,8 +487,8 @@ namespace SolveVio
 
         public void usb_DataSend(byte[] data)
         {
-            Array.Clear(usb_SendBufer, 0, 63);
-            usb_SendBufer[0] = 1;        //USB_DATA
+            Array.Clear(usb_SendBufer, 0, USB_ReportLength);
+            usb_SendBufer[0] = (byte)PackageType.USB_DATA;
             usb_SendBufer[1] = 0;        //Reserve
             usb_SendBufer[2] = 0;        //Reserve
             // data must be at most 60 bytes, the space left after the 3 header bytes.
@@ -502,13 +498,13 @@ namespace SolveVio
 
         public void usb_PresetSend(int index, string name)
         {
-            Array.Clear(usb_SendBufer, 0, 63);
+            Array.Clear(usb_SendBufer, 0, USB_ReportLength);
             // Each character is cast to a byte, so only its low 8 bits are kept. The name must fit
             // in the 60 bytes after the 3 header bytes, or Array.Copy throws.
             byte[] tmp = new byte[name.Length];
             for (int i = 0; i < name.Length; i++)
                 tmp[i] = (byte)name[i];
-            usb_SendBufer[0] = 6;            //USB_PRESET
+            usb_SendBufer[0] = (byte)PackageType.USB_PRESET;
             usb_SendBufer[1] = (byte)index;  //index
             usb_SendBufer[2] = (byte)index;  //index
             Array.Copy(tmp, 0, usb_SendBufer, 3, tmp.Length);
@@ -517,11 +513,11 @@ namespace SolveVio
 
         public void usb_PresetNameSend(int index, string name)
         {
-            Array.Clear(usb_SendBufer, 0, 63);
+            Array.Clear(usb_SendBufer, 0, USB_ReportLength);
             byte[] tmp = new byte[name.Length];
             for (int i = 0; i < name.Length; i++)
                 tmp[i] = (byte)name[i];
-            usb_SendBufer[0] = 7;            //USB_PRESETNAME
+            usb_SendBufer[0] = (byte)PackageType.USB_PRESETNAME;
             usb_SendBufer[1] = (byte)index;  //index
             usb_SendBufer[2] = (byte)index;  //index
             Array.Copy(tmp, 0, usb_SendBufer, 3, tmp.Length);
@@ -530,8 +526,8 @@ namespace SolveVio
 
         public void usb_ComandSend(CommandType cmd, int index)
         {
-            Array.Clear(usb_SendBufer, 0, 63);
-            usb_SendBufer[0] = 4;            //USB_CMD
+            Array.Clear(usb_SendBufer, 0, USB_ReportLength);
+            usb_SendBufer[0] = (byte)PackageType.USB_CMD;
             usb_SendBufer[1] = 0;            //Reserve
             usb_SendBufer[2] = (byte)cmd;    //cmd
             // The index is cut to one byte and written twice, at bytes 3 and 4.
@@ -542,8 +538,7 @@ namespace SolveVio
 
         private void SendData()
         {
-            byte[] outData;
-            outData = new byte[USB_ReportLength + 1];
+            byte[] outData = new byte[USB_ReportLength + 1];
 
             // When no device is open the report is dropped without error. This lets demo mode call
             // the send methods freely.
@@ -589,7 +584,7 @@ namespace SolveVio
             {
 
                 FrameworkElement element = view as FrameworkElement;
-                if (!(view is FrameworkElement))
+                if (element == null)
                     throw new Exception("View was not present");
 
                 window = element.Parent as Window;
@@ -601,7 +596,7 @@ namespace SolveVio
             IntPtr handle = new WindowInteropHelper(window).Handle;
             usb.RegisterHandle(handle);
 
-            HwndSource source = HwndSource.FromHwnd((new WindowInteropHelper(window)).Handle);
+            HwndSource source = HwndSource.FromHwnd(handle);
             source.AddHook(new HwndSourceHook(WndProc));
 
             // Arrival and removal events are raised only for a device with this vendor and product
@@ -634,33 +629,32 @@ namespace SolveVio
             }
             else if (this.ActiveItem != null && IsChanged == true)
             {
-                MessageBoxResult messageBoxResult = MessageBoxResult.None;
                 // Makes device arrivals wait while the prompt is open.
                 MessageBoxShow = true;
-                messageBoxResult = MessageBox.Show("Do you want to save this preset?", "Confirmation", System.Windows.MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
+                MessageBoxResult messageBoxResult = MessageBox.Show("Do you want to save this preset?", "Confirmation", System.Windows.MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
                 if (messageBoxResult == MessageBoxResult.Yes)
                 {
-                    if (_model == 1)    //SPIKE4818
+                    if (_model == (int)ModelType.SPIKE4818)
                         fm.SerializeBinData(SPIKE4818.GetPresetParam(), "SPIKE4818");
-                    else if (_model == 2)
+                    else if (_model == (int)ModelType.SPIKE4815)
                         fm.SerializeBinData(SPIKE4815.GetPresetParam(), "SPIKE4815");
-                    else if (_model == 3)
+                    else if (_model == (int)ModelType.SPIKE3812)
                         fm.SerializeBinData(SPIKE3812.GetPresetParam(), "SPIKE3812");
-                    else if (_model == 4)
+                    else if (_model == (int)ModelType.SPIKE3610)
                         fm.SerializeBinData(SPIKE3610.GetPresetParam(), "SPIKE3610");
-                    else if (_model == 5)
+                    else if (_model == (int)ModelType.T141)
                         fm.SerializeBinData(T141.GetPresetParam(), "T141");
-                    else if (_model == 6)
+                    else if (_model == (int)ModelType.MAGICSET2100)
                         fm.SerializeBinData(MAGICSET2100.GetPresetParam(), "MAGICSET2100");
-                    else if (_model == 7)
+                    else if (_model == (int)ModelType.T122)
                         fm.SerializeBinData(T122.GetPresetParam(), "T122");
-                    else if (_model == 8)
+                    else if (_model == (int)ModelType.CLASSICSET2100)
                         fm.SerializeBinData(CLASSICSET2100.GetPresetParam(), "CLASSICSET2100");
-                    else if (_model == 9)
+                    else if (_model == (int)ModelType.PS182)
                         fm.SerializeBinData(PS182.GetPresetParam(), "PS182");
-                    else if (_model == 10)
+                    else if (_model == (int)ModelType.NX183)
                         fm.SerializeBinData(NX183.GetPresetParam(), "NX183");
-                    else if (_model == 11)
+                    else if (_model == (int)ModelType.D2)
                         fm.SerializeBinData(D2.GetPresetParam(), "D2");
                     IsChanged = false;
                 }
@@ -697,54 +691,54 @@ namespace SolveVio
 
             if (usb.Ready() && InitParamBuf != null)
             {
-                if (_model == 1)    //SPIKE4818
+                if (_model == (int)ModelType.SPIKE4818)
                     ShowPageSPIKE4818(InitParamBuf, null);
-                else if (_model == 2)
+                else if (_model == (int)ModelType.SPIKE4815)
                     ShowPageSPIKE4815(InitParamBuf, null);
-                else if (_model == 3)
+                else if (_model == (int)ModelType.SPIKE3812)
                     ShowPageSPIKE3812(InitParamBuf, null);
-                else if (_model == 4)
+                else if (_model == (int)ModelType.SPIKE3610)
                     ShowPageSPIKE3610(InitParamBuf, null);
-                else if (_model == 5)
+                else if (_model == (int)ModelType.T141)
                     ShowPageT141(InitParamBuf, null);
-                else if (_model == 6)
+                else if (_model == (int)ModelType.MAGICSET2100)
                     ShowPageMAGICSET2100(InitParamBuf, null);
-                else if (_model == 7)
+                else if (_model == (int)ModelType.T122)
                     ShowPageT122(InitParamBuf, null);
-                else if (_model == 8)
+                else if (_model == (int)ModelType.CLASSICSET2100)
                     ShowPageCLASSICSET2100(InitParamBuf, null);
-                else if (_model == 9)
+                else if (_model == (int)ModelType.PS182)
                     ShowPagePS182(InitParamBuf, null);
-                else if (_model == 10)
+                else if (_model == (int)ModelType.NX183)
                     ShowPageNX183(InitParamBuf, null);
-                else if (_model == 11)
+                else if (_model == (int)ModelType.D2)
                     ShowPageD2(InitParamBuf, null);
                 else
                     this.ActivateItemAsync(null);
             }
             else
             {
-                if (_model == 1)    //SPIKE4818
+                if (_model == (int)ModelType.SPIKE4818)
                     ShowPageSPIKE4818(null, null);
-                else if (_model == 2)
+                else if (_model == (int)ModelType.SPIKE4815)
                     ShowPageSPIKE4815(null, null);
-                else if (_model == 3)
+                else if (_model == (int)ModelType.SPIKE3812)
                     ShowPageSPIKE3812(null, null);
-                else if (_model == 4)
+                else if (_model == (int)ModelType.SPIKE3610)
                     ShowPageSPIKE3610(null, null);
-                else if (_model == 5)
+                else if (_model == (int)ModelType.T141)
                     ShowPageT141(null, null);
-                else if (_model == 6)
+                else if (_model == (int)ModelType.MAGICSET2100)
                     ShowPageMAGICSET2100(null, null);
-                else if (_model == 7)
+                else if (_model == (int)ModelType.T122)
                     ShowPageT122(null, null);
-                else if (_model == 8)
+                else if (_model == (int)ModelType.CLASSICSET2100)
                     ShowPageCLASSICSET2100(null, null);
-                else if (_model == 9)
+                else if (_model == (int)ModelType.PS182)
                     ShowPagePS182(null, null);
-                else if (_model == 10)
+                else if (_model == (int)ModelType.NX183)
                     ShowPageNX183(null, null);
-                else if (_model == 11)
+                else if (_model == (int)ModelType.D2)
                     ShowPageD2(null, null);
                 else
                     this.ActivateItemAsync(null);
@@ -944,27 +938,27 @@ namespace SolveVio
                     }
                     else
                     {
-                        if (_model == 1)    //SPIKE4818
+                        if (_model == (int)ModelType.SPIKE4818)
                             DevName = "Demo SPIKE4818";
-                        else if (_model == 2)
+                        else if (_model == (int)ModelType.SPIKE4815)
                             DevName = "Demo SPIKE4815";
-                        else if (_model == 3)
+                        else if (_model == (int)ModelType.SPIKE3812)
                             DevName = "Demo SPIKE3812";
-                        else if (_model == 4)
+                        else if (_model == (int)ModelType.SPIKE3610)
                             DevName = "Demo SPIKE3610";
-                        else if (_model == 5)
+                        else if (_model == (int)ModelType.T141)
                             DevName = "Demo T141-P";
-                        else if (_model == 6)
+                        else if (_model == (int)ModelType.MAGICSET2100)
                             DevName = "Demo MAGICSET2100";
-                        else if (_model == 7)
+                        else if (_model == (int)ModelType.T122)
                             DevName = "Demo T122-P";
-                        else if (_model == 8)
+                        else if (_model == (int)ModelType.CLASSICSET2100)
                             DevName = "Demo CLASSICSET2100";
-                        else if (_model == 9)
+                        else if (_model == (int)ModelType.PS182)
                             DevName = "Demo PS182-P";
-                        else if (_model == 10)
+                        else if (_model == (int)ModelType.NX183)
                             DevName = "Demo NX183-P";
-                        else if (_model == 11)
+                        else if (_model == (int)ModelType.D2)
                             DevName = "Demo D2-P";
                     }
                 }
@@ -1253,59 +1247,59 @@ namespace SolveVio
                 else
                     Model = (int)DeviceType;
 
-                if (Model == 1)    //SPIKE4818
+                if (Model == (int)ModelType.SPIKE4818)
                 {
                     // The page must be built before GetAllParameters, which reads from the newly
                     // created page. The send is dropped when no device is open.
                     ShowPageSPIKE4818(null, param);
                     usb_DataSend(GetAllParameters(ModelType.SPIKE4818));
                 }
-                else if (Model == 2)
+                else if (Model == (int)ModelType.SPIKE4815)
                 {
                     ShowPageSPIKE4815(null, param);
                     usb_DataSend(GetAllParameters(ModelType.SPIKE4815));
                 }
-                else if (Model == 3)
+                else if (Model == (int)ModelType.SPIKE3812)
                 {
                     ShowPageSPIKE3812(null, param);
                     usb_DataSend(GetAllParameters(ModelType.SPIKE3812));
                 }
-                else if (Model == 4)
+                else if (Model == (int)ModelType.SPIKE3610)
                 {
                     ShowPageSPIKE3610(null, param);
                     usb_DataSend(GetAllParameters(ModelType.SPIKE3610));
                 }
-                else if (Model == 5)
+                else if (Model == (int)ModelType.T141)
                 {
                     ShowPageT141(null, param);
                     usb_DataSend(GetAllParameters(ModelType.T141));
                 }
-                else if (Model == 6)
+                else if (Model == (int)ModelType.MAGICSET2100)
                 {
                     ShowPageMAGICSET2100(null, param);
                     usb_DataSend(GetAllParameters(ModelType.MAGICSET2100));
                 }
-                else if (Model == 7)
+                else if (Model == (int)ModelType.T122)
                 {
                     ShowPageT122(null, param);
                     usb_DataSend(GetAllParameters(ModelType.T122));
                 }
-                else if (Model == 8)
+                else if (Model == (int)ModelType.CLASSICSET2100)
                 {
                     ShowPageCLASSICSET2100(null, param);
                     usb_DataSend(GetAllParameters(ModelType.CLASSICSET2100));
                 }
-                else if (Model == 9)
+                else if (Model == (int)ModelType.PS182)
                 {
                     ShowPagePS182(null, param);
                     usb_DataSend(GetAllParameters(ModelType.PS182));
                 }
-                else if (Model == 10)
+                else if (Model == (int)ModelType.NX183)
                 {
                     ShowPageNX183(null, param);
                     usb_DataSend(GetAllParameters(ModelType.NX183));
                 }
-                else if (Model == 11)
+                else if (Model == (int)ModelType.D2)
                 {
                     ShowPageD2(null, param);
                     usb_DataSend(GetAllParameters(ModelType.D2));
@@ -1356,7 +1350,7 @@ namespace SolveVio
         private void LoadWindow_PresetSelected(int index)
         {
             LoadPresetIndex = index;
-            usb_ComandSend(CommandType.CMD_GET_PRESET, (byte)index);
+            usb_ComandSend(CommandType.CMD_GET_PRESET, index);
             _ModeUSB = ModeUSB.ModeUSB_Data;
         }
 
@@ -1371,9 +1365,8 @@ namespace SolveVio
         /// </summary>
         private void MessageBoxLoad(Object Item)
         {
-            MessageBoxResult messageBoxResult = MessageBoxResult.None;
             MessageBoxShow = true;
-            messageBoxResult = MessageBox.Show("Do you want to save this preset?", "Confirmation", System.Windows.MessageBoxButton.YesNo, MessageBoxImage.Question);
+            MessageBoxResult messageBoxResult = MessageBox.Show("Do you want to save this preset?", "Confirmation", System.Windows.MessageBoxButton.YesNo, MessageBoxImage.Question);
             if (messageBoxResult == MessageBoxResult.Yes)
             {
                 if (Item != null)
