@@ -795,33 +795,6 @@ namespace SolveVio.Modules
             return Buf[counter];
         }
 
-        private IFilter SetEQ(byte[] Buf, int counter, IFilter filter)
-        {
-            int _counter = counter;
-            FilterState _state = (FilterState)Buf[_counter];
-            _counter++;
-            int _type = (int)Buf[_counter];
-            _counter++;
-            byte _highbyte_freq = Buf[_counter];
-            _counter++;
-            byte _lowbyte_freq = Buf[_counter];
-            _counter++;
-            int _freq = _highbyte_freq << 8 | _lowbyte_freq;
-            byte _highbyte_boost = Buf[_counter];
-            _counter++;
-            byte _lowbyte_boost = Buf[_counter];
-            _counter++;
-            float _boost = (float)(_highbyte_boost << 8 | _lowbyte_boost) / 10;
-            float _q = (float)(Buf[_counter]) / 10;
-            filter.State = _state;
-            filter.Type = _type;
-            filter.Freq = _freq;
-            filter.Boost = _boost;
-            filter.Q = _q;
-            return filter;
-            
-        }
-
 
         private FilterState SetEQ_State(byte[] Buf, int counter)
         {

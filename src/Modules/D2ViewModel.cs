@@ -1316,33 +1316,6 @@ namespace SolveVio.Modules
             return Buf[counter];
         }
 
-        /// <summary>Sets the eq.</summary>
-        /// <param name="Buf">The buf.</param>
-        /// <param name="counter">The counter.</param>
-        /// <param name="filter">The filter.</param>
-        /// <returns>ParkAudio.Audio.Components.IFilter.</returns>
-        private ParkAudio.Audio.Components.IFilter SetEQ(byte[] Buf, int counter, ParkAudio.Audio.Components.IFilter filter)
-        {
-            int index = counter;
-            ParkAudio.Audio.Components.FilterState local_state = (ParkAudio.Audio.Components.FilterState) Buf[index++];
-            int local_type = Buf[index++];
-            byte iFreqH = Buf[index++];
-            byte iFreqL = Buf[index++];
-            int local_freq = (iFreqH << 8) | iFreqL;
-            byte iBoostH = Buf[index++];
-            byte iBoostL = Buf[index++];
-            float local_boost = ((iBoostH << 8) | iBoostL) / 10f;
-            float local_band = (float) Buf[index] / 10;
-
-            filter.State = local_state;
-            filter.Type = local_type;
-            filter.Freq = local_freq;
-            filter.Boost = local_boost;
-            filter.Q = local_band;
-
-            return filter;
-        }
-
         /// <summary>Sets the eq_ state.</summary>
         /// <param name="Buf">The buf.</param>
         /// <param name="counter">The counter.</param>

@@ -1088,30 +1088,6 @@ namespace SolveVio.Modules
             return Buf[counter];
         }
 
-        private IFilter SetEQ(byte[] Buf, int counter, IFilter filter)
-        {
-            int byteCount = counter;
-            FilterState state = (FilterState)Buf[byteCount++];
-            int type = Buf[byteCount++];
-            byte msb = (byte)Buf[byteCount++];
-            byte lsb = (byte)Buf[byteCount++];
-            int freq = (msb << 8) | lsb;
-            msb = (byte)Buf[byteCount++];
-            lsb = (byte)Buf[byteCount++];
-
-            float boost = ((short)((msb << 8) | lsb)) / 10.0f;
-
-            float Q = Buf[byteCount] / 10.0f;
-
-            filter.State = state;
-            filter.Type = type;
-            filter.Freq = freq;
-            filter.Boost = boost;
-            filter.Q = Q;
-
-            return filter;
-        }
-
         private FilterState SetEQ_State(byte[] Buf, int counter)
         {
             return (FilterState)Buf[counter];

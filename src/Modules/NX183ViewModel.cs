@@ -870,35 +870,6 @@ namespace SolveVio.Modules
             return Buf[counter];
         }
 
-
-        private IFilter SetEQ(byte[] Buf, int counter, IFilter filter)
-        {
-            int cnt = counter;
-
-            FilterState state = (FilterState)Buf[cnt];
-            cnt++;
-            int type = Buf[cnt];
-            cnt++;
-            byte freq_hi = Buf[cnt];
-            cnt++;
-            int freq_li = Buf[cnt];
-            cnt++;
-            int freq = (freq_hi << 8) | freq_li;
-            byte boost_hi = Buf[cnt];
-            cnt++;
-            int boost_li = Buf[cnt];
-            cnt++;
-            float boost = (Int16)((boost_hi << 8) | boost_li) / 10.0f;
-            float q = Buf[cnt] / 10.0f;
-
-            filter.State = state;
-            filter.Type = type;
-            filter.Freq = freq;
-            filter.Boost = boost;
-            filter.Q = q;
-
-            return filter;    
-        }
         private FilterState SetEQ_State(byte[] Buf, int counter)
         {
             return (FilterState)Buf[counter];

@@ -920,36 +920,6 @@ namespace SolveVio.Modules
         {
             return Convert.ToInt32(Buf[counter]);
         }//SetConfig()
-
-        /// <summary>
-        /// Decodes a 7-byte band into the given filter in place, using the same layout as GetEQ;
-        /// the boost is signed, the frequency unsigned.
-        /// </summary>
-        private IFilter SetEQ(byte[] Buf, int counter, IFilter filter)
-        {
-            int bench_counter = counter;
-            FilterState state = (FilterState)Buf[bench_counter];
-            bench_counter++;
-            int type = (int)Buf[bench_counter];
-            bench_counter++;
-            byte highFreq = Buf[bench_counter];
-            bench_counter++;
-            int lowFreq = Buf[bench_counter];
-            bench_counter++;
-            int freq = (highFreq << 8) | lowFreq;
-            byte highBoost = Buf[bench_counter];
-            bench_counter++;
-            int lowBoost = Buf[bench_counter];
-            bench_counter++;
-            float bench = (((short)((highBoost << 8) | lowBoost))) / 10.0f;
-            float q = Convert.ToSingle(Buf[bench_counter]) / 10.0f;
-            filter.State = state;
-            filter.Type = type;
-            filter.Freq = freq;
-            filter.Boost = bench;
-            filter.Q = q;
-            return filter;
-        }//SetEQ()
         private FilterState SetEQ_State(byte[] Buf, int counter)
         {
             return (FilterState)Buf[counter];

@@ -950,27 +950,6 @@ namespace SolveVio.Modules
         {
             return Buf[counter];
         }
-        IFilter SetEQ(byte[] Buf, int counter, IFilter filter)
-        {
-            int idx = counter;
-            FilterState fs = (FilterState)Buf[idx++];
-            int type = Buf[idx++];
-            byte hi_freq = Buf[idx++];
-            byte lo_freq = Buf[idx++];
-            int freq = ((hi_freq) << 8) | lo_freq;
-            byte hi_boost = Buf[idx++];
-            byte lo_boost = Buf[idx++];
-            int boost = ((hi_boost) << 8) | lo_boost;
-            float bw = (float)(Buf[idx] / 10.0f);
-
-            filter.State = fs;
-            filter.Type = type;
-            filter.Freq = freq;
-            filter.Boost = boost / 10.0f;
-            filter.Q = bw;
-
-            return filter;
-        }
         FilterState SetEQ_State(byte[] Buf, int counter)
         {
             return (FilterState)Buf[counter];

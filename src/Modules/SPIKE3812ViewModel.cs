@@ -943,39 +943,6 @@ namespace SolveVio.Modules
         }
 
         /// <summary>
-        /// Filter value from byte[]
-        /// </summary>
-        /// <param name="Buf">USB_PACKET</param>
-        /// <param name="counter">Counter for current position</param>
-        /// <returns></returns>
-        private IFilter SetEQ(byte[] Buf, int counter, IFilter filter)
-        {
-            int i = counter;
-            FilterState state = (FilterState)Buf[i];
-            i++;
-            int type = Buf[i];
-            i++;
-            byte msb = Buf[i];
-            i++;
-            int lsb = Buf[i];
-            i++;
-            int freq = (msb << 8) | lsb;
-            byte BmsB = Buf[i];
-            i++;
-            int BlsB = Buf[i];
-            i++;
-            float boost = ((BmsB << 8) | BlsB) / 10.0f;
-            float q = Buf[i] / 10f;
-            filter.State = state;
-            filter.Type = type;
-            filter.Freq = freq;
-            filter.Boost = boost;
-            filter.Q = q;
-
-            return filter;
-        }
-
-        /// <summary>
         /// Filter state from byte[]
         /// </summary>
         /// <param name="Buf">USB_PACKET</param>

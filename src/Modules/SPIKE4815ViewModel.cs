@@ -950,31 +950,6 @@ namespace SolveVio.Modules
       return Buf[counter];
     }
 
-    private IFilter SetEQ(byte[] Buf, Int32 counter, IFilter filter)
-    {
-      Int32 loopCounter = counter;
-
-      FilterState state = (FilterState)Buf[loopCounter++];
-      Int32 type = (Int32)Buf[loopCounter++];
-      Byte Fh = Buf[loopCounter++];
-      Int32 Fl = (Int32)Buf[loopCounter++];
-      Int32 freq = (Fh << 8) | Fl;
-
-      Byte Bh = Buf[loopCounter++];
-      Int32 Bl = (Int32)Buf[loopCounter++];
-      float boost = (Single)(Int16)((Bh << 8) | Bl) / 10;
-
-      float q = (Single)Buf[loopCounter] / 10;
-
-      filter.State = state;
-      filter.Type = type;
-      filter.Freq = freq;
-      filter.Boost = boost;
-      filter.Q = q;
-
-      return filter;
-    }
-
     private FilterState SetEQ_State(byte[] Buf, Int32 counter)
     {
       return (FilterState)Buf[counter];

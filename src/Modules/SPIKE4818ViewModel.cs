@@ -1018,28 +1018,6 @@ namespace SolveVio.Modules
             return Buf[counter];
         }
 
-        private IFilter SetEQ(byte[] Buf, int counter, IFilter filter)
-        {
-            var i = counter;
-            FilterState state = (FilterState)Buf[i++];
-            int type = Buf[i++];
-            int freqL = Buf[i++];
-            int freqR = Buf[i++];
-            int freq = ((freqL << 8) | freqR);
-            int boostL = Buf[i++];
-            int boostR = Buf[i++];
-            float boost = (((boostL << 8) | boostR) / 10.0f);
-            float q = Buf[i] / 10.0f;
-
-            filter.State = state;
-            filter.Type = type;
-            filter.Freq = freq;
-            filter.Boost = boost;
-            filter.Q = q;
-
-            return filter;
-        }
-
         private FilterState SetEQ_State(byte[] Buf, int counter)
         {
             return (FilterState)Buf[counter];

@@ -1014,35 +1014,6 @@ namespace SolveVio.Modules
 			return Buf[counter];
 		}
 
-		private IFilter SetEQ(byte[] Buf, int counter, IFilter filter)
-		{
-			int count = counter;
-
-			FilterState state = (FilterState)(Buf[count]);
-			count += 1;	//1byte
-			int type = (int)(Buf[count]);
-			count += 1; //1byte
-			byte freq_h = (Buf[count]);
-			count += 1; //1byte
-			int freq_l = (int)(Buf[count]);
-			count += 1; //1byte
-			int freq = (freq_h << 8 | freq_l);
-			byte boost_h = (Buf[count]);
-			count += 1; //1byte
-			int boost_l = (int)(Buf[count]);
-			count += 1; //1byte
-			float boost = (float)(boost_h << 8 | boost_l) / 10;
-			float q = (float)((Buf[count])) / 10;
-
-			filter.State = state;
-			filter.Type = type;
-			filter.Freq = freq;
-			filter.Boost = boost;
-			filter.Q = q;
-
-			return filter;
-		}
-
 		private FilterState SetEQ_State(byte[] Buf, int counter)
 		{
 			return (FilterState)(Buf[counter]);

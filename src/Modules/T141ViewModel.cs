@@ -1002,37 +1002,6 @@ namespace SolveVio.Modules
             return Buf[counter];
         }
 
-        /// <summary>
-        /// Decodes one band from the 7-byte layout GetEQ writes. It fills the given filter in place
-        /// and returns that same filter.
-        /// </summary>
-        IFilter SetEQ(byte[] Buf, int counter, IFilter filter)
-        {
-            int tmp = counter;
-            FilterState State = (FilterState)Buf[tmp];
-            tmp++;
-            int Type = Buf[tmp];
-            tmp++;
-            byte Data2 = Buf[tmp];
-            tmp++;
-            int Data1 = Buf[tmp];
-            tmp++;
-            int Freq = (Data2 << 8) | Data1;
-            byte Data4 = Buf[tmp];
-            tmp++;
-            int Data3 = Buf[tmp];
-            tmp++;
-            float Boost = ((Data4 << 8) | Data3) / 10f;
-            float Q = Buf[tmp] / 10f;
-
-            filter.State = State;
-            filter.Type = Type;
-            filter.Freq = Freq;
-            filter.Boost = Boost;
-            filter.Q = Q;
-            return filter;
-        }
-
         FilterState SetEQ_State(byte[] Buf, int counter)
         {
             return (FilterState)Buf[counter];
