@@ -4,6 +4,7 @@ using ParkAudio.Audio.Components.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.Windows;
+using SolveVio.Enums;
 
 namespace SolveVio.Modules
 {
@@ -174,11 +175,11 @@ namespace SolveVio.Modules
 
             _filters = new List<IFilter>()
             {
-                new FilterViewModel(FilterState.FilterON,4,50,0,1),
-                new FilterViewModel(FilterState.FilterON,4,100,0,1),
-                new FilterViewModel(FilterState.FilterON,4,500,0,1),
-                new FilterViewModel(FilterState.FilterON,4,2000,0,1),
-                new FilterViewModel(FilterState.FilterON,4,5000,0,1)
+                new FilterViewModel(FilterState.FilterON,(int)EqType.PEQ,50,0,1),
+                new FilterViewModel(FilterState.FilterON,(int)EqType.PEQ,100,0,1),
+                new FilterViewModel(FilterState.FilterON,(int)EqType.PEQ,500,0,1),
+                new FilterViewModel(FilterState.FilterON,(int)EqType.PEQ,2000,0,1),
+                new FilterViewModel(FilterState.FilterON,(int)EqType.PEQ,5000,0,1)
             };
             _channel = new ChannelViewModel();
             _channel.Filters = _filters;
@@ -232,11 +233,11 @@ namespace SolveVio.Modules
             _channel = new ChannelViewModel();
             _filters = new List<IFilter>()
             {
-                new FilterViewModel(FilterState.FilterON,4,50,0,1),
-                new FilterViewModel(FilterState.FilterON,4,100,0,1),
-                new FilterViewModel(FilterState.FilterON,4,500,0,1),
-                new FilterViewModel(FilterState.FilterON,4,2000,0,1),
-                new FilterViewModel(FilterState.FilterON,4,5000,0,1)
+                new FilterViewModel(FilterState.FilterON,(int)EqType.PEQ,50,0,1),
+                new FilterViewModel(FilterState.FilterON,(int)EqType.PEQ,100,0,1),
+                new FilterViewModel(FilterState.FilterON,(int)EqType.PEQ,500,0,1),
+                new FilterViewModel(FilterState.FilterON,(int)EqType.PEQ,2000,0,1),
+                new FilterViewModel(FilterState.FilterON,(int)EqType.PEQ,5000,0,1)
             };
             SetPresetParams(preset);
             _channel.Filters = _filters;
@@ -310,7 +311,7 @@ namespace SolveVio.Modules
             counter += MODEL_SIZE;
             // In USB_DATA form the param byte is left out, so only the single version byte is
             // copied.
-            Array.Copy(GetVersion(PackageType.USB_DATA, ParamType.MODEL, _dev_version), 0, buff, counter, VERSION_SIZE);
+            Array.Copy(GetVersion(PackageType.USB_DATA, ParamType.VERSION, _dev_version), 0, buff, counter, VERSION_SIZE);
             counter += VERSION_SIZE;
             Array.Copy(GetMode(PackageType.USB_DATA, ParamType.MODE, _mode), 0, buff, counter, MODE_SIZE);
             counter += MODE_SIZE;
@@ -898,7 +899,7 @@ namespace SolveVio.Modules
         /// </summary>
         protected virtual void OnInputSourceChanged()
         {
-            if (_input_source == 0)
+            if (_input_source == (int)InputSourceType.ANALOG)
             {
                 MasterGainPanel = Visibility.Visible;
                 PinkNoisePanel = Visibility.Hidden;

@@ -126,11 +126,11 @@ namespace SolveVio.Modules
             // 1.0. Throughout the class, a band's index in this list is its number minus one.
             this._filters = new System.Collections.Generic.List<ParkAudio.Audio.Components.IFilter>
             {
-                new ParkAudio.Audio.Components.ViewModels.FilterViewModel(ParkAudio.Audio.Components.FilterState.FilterON, 4, 50, 0.0f, 1.0f), 
-                new ParkAudio.Audio.Components.ViewModels.FilterViewModel(ParkAudio.Audio.Components.FilterState.FilterON, 4, 100, 0.0f, 1.0f),
-                new ParkAudio.Audio.Components.ViewModels.FilterViewModel(ParkAudio.Audio.Components.FilterState.FilterON, 4, 500, 0.0f, 1.0f), 
-                new ParkAudio.Audio.Components.ViewModels.FilterViewModel(ParkAudio.Audio.Components.FilterState.FilterON, 4, 2000, 0.0f, 1.0f),
-                new ParkAudio.Audio.Components.ViewModels.FilterViewModel(ParkAudio.Audio.Components.FilterState.FilterON, 4, 5000, 0.0f, 1.0f)
+                new ParkAudio.Audio.Components.ViewModels.FilterViewModel(ParkAudio.Audio.Components.FilterState.FilterON, (int)SolveVio.Enums.EqType.PEQ, 50, 0.0f, 1.0f), 
+                new ParkAudio.Audio.Components.ViewModels.FilterViewModel(ParkAudio.Audio.Components.FilterState.FilterON, (int)SolveVio.Enums.EqType.PEQ, 100, 0.0f, 1.0f),
+                new ParkAudio.Audio.Components.ViewModels.FilterViewModel(ParkAudio.Audio.Components.FilterState.FilterON, (int)SolveVio.Enums.EqType.PEQ, 500, 0.0f, 1.0f), 
+                new ParkAudio.Audio.Components.ViewModels.FilterViewModel(ParkAudio.Audio.Components.FilterState.FilterON, (int)SolveVio.Enums.EqType.PEQ, 2000, 0.0f, 1.0f),
+                new ParkAudio.Audio.Components.ViewModels.FilterViewModel(ParkAudio.Audio.Components.FilterState.FilterON, (int)SolveVio.Enums.EqType.PEQ, 5000, 0.0f, 1.0f)
             };
 
             this._channel = new ParkAudio.Audio.Components.ViewModels.ChannelViewModel();
@@ -196,11 +196,11 @@ namespace SolveVio.Modules
             this._channel = new ParkAudio.Audio.Components.ViewModels.ChannelViewModel();
             this._filters = new System.Collections.Generic.List<ParkAudio.Audio.Components.IFilter>
             {
-                new ParkAudio.Audio.Components.ViewModels.FilterViewModel(ParkAudio.Audio.Components.FilterState.FilterON, 4, 50, 0.0f, 1.0f), 
-                new ParkAudio.Audio.Components.ViewModels.FilterViewModel(ParkAudio.Audio.Components.FilterState.FilterON, 4, 100, 0.0f, 1.0f),
-                new ParkAudio.Audio.Components.ViewModels.FilterViewModel(ParkAudio.Audio.Components.FilterState.FilterON, 4, 500, 0.0f, 1.0f), 
-                new ParkAudio.Audio.Components.ViewModels.FilterViewModel(ParkAudio.Audio.Components.FilterState.FilterON, 4, 2000, 0.0f, 1.0f),
-                new ParkAudio.Audio.Components.ViewModels.FilterViewModel(ParkAudio.Audio.Components.FilterState.FilterON, 4, 5000, 0.0f, 1.0f)
+                new ParkAudio.Audio.Components.ViewModels.FilterViewModel(ParkAudio.Audio.Components.FilterState.FilterON, (int)SolveVio.Enums.EqType.PEQ, 50, 0.0f, 1.0f), 
+                new ParkAudio.Audio.Components.ViewModels.FilterViewModel(ParkAudio.Audio.Components.FilterState.FilterON, (int)SolveVio.Enums.EqType.PEQ, 100, 0.0f, 1.0f),
+                new ParkAudio.Audio.Components.ViewModels.FilterViewModel(ParkAudio.Audio.Components.FilterState.FilterON, (int)SolveVio.Enums.EqType.PEQ, 500, 0.0f, 1.0f), 
+                new ParkAudio.Audio.Components.ViewModels.FilterViewModel(ParkAudio.Audio.Components.FilterState.FilterON, (int)SolveVio.Enums.EqType.PEQ, 2000, 0.0f, 1.0f),
+                new ParkAudio.Audio.Components.ViewModels.FilterViewModel(ParkAudio.Audio.Components.FilterState.FilterON, (int)SolveVio.Enums.EqType.PEQ, 5000, 0.0f, 1.0f)
             };
 
             // Defaults are built first, so any setting or band field missing from the preset keeps
@@ -648,7 +648,7 @@ namespace SolveVio.Modules
             Array.Copy(this.GetModel(PackageType.USB_DATA, ParamType.MODEL, this._dev_model), 0, buffer, index, MODEL_SIZE);
             index += MODEL_SIZE;
 
-            Array.Copy(this.GetVersion(PackageType.USB_DATA, ParamType.MODEL, this._dev_version), 0, buffer, index, VERSION_SIZE);
+            Array.Copy(this.GetVersion(PackageType.USB_DATA, ParamType.VERSION, this._dev_version), 0, buffer, index, VERSION_SIZE);
             index += VERSION_SIZE;
 
             Array.Copy(this.GetMode(PackageType.USB_DATA, ParamType.MODE, this._mode), 0, buffer, index, MODE_SIZE);
@@ -1482,7 +1482,7 @@ namespace SolveVio.Modules
             // Only sources 0 and 1 are handled; any other value leaves the panels and the level
             // unchanged. Source 0 shows the master-gain panel and drops pink noise to its minimum.
             // Source 1 shows the pink-noise panel and sets the level one above the minimum, -49.
-            if (this._input_source == 0)
+            if (this._input_source == (int)InputSourceType.ANALOG)
             {
                 this.MasterGainPanel = Visibility.Visible;
                 this.PinkNoisePanel = Visibility.Hidden;

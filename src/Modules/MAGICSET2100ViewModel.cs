@@ -6,6 +6,7 @@ using Caliburn.Micro;
 using ParkAudio.Audio.Components;
 using ParkAudio.Audio.Components.ViewModels;
 using System.Windows;
+using SolveVio.Enums;
 
 namespace SolveVio.Modules
 {
@@ -328,11 +329,11 @@ namespace SolveVio.Modules
         /// </summary>
         public MAGICSET2100ViewModel()
         {
-            _filters = new List<IFilter>() { new FilterViewModel(FilterState.FilterON, 4, 50, 0, 1), 
-                                                             new FilterViewModel(FilterState.FilterON, 4, 100, 0, 1),
-                                                             new FilterViewModel(FilterState.FilterON, 4, 500, 0, 1),
-                                                             new FilterViewModel(FilterState.FilterON, 4, 2000, 0, 1),
-                                                             new FilterViewModel(FilterState.FilterON, 4, 5000, 0, 1)
+            _filters = new List<IFilter>() { new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 50, 0, 1), 
+                                                             new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 100, 0, 1),
+                                                             new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 500, 0, 1),
+                                                             new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 2000, 0, 1),
+                                                             new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 5000, 0, 1)
                                                          };
 
             _channel = new ChannelViewModel();
@@ -389,11 +390,11 @@ namespace SolveVio.Modules
             _delay_sub = new DelayViewModel("SUB", 0, 2);
 
             _channel = new ChannelViewModel();
-            _filters = new List<IFilter>() { new FilterViewModel(FilterState.FilterON, 4, 50, 0, 1), 
-                                             new FilterViewModel(FilterState.FilterON, 4, 100, 0, 1),
-                                             new FilterViewModel(FilterState.FilterON, 4, 500, 0, 1),
-                                             new FilterViewModel(FilterState.FilterON, 4, 2000, 0, 1),
-                                             new FilterViewModel(FilterState.FilterON, 4, 5000, 0, 1)
+            _filters = new List<IFilter>() { new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 50, 0, 1), 
+                                             new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 100, 0, 1),
+                                             new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 500, 0, 1),
+                                             new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 2000, 0, 1),
+                                             new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 5000, 0, 1)
                                            };
 
             // The preset is applied before handlers are attached, so loading it raises no change
@@ -426,10 +427,10 @@ namespace SolveVio.Modules
             int counter = 0;            
 
             _dev_model = SetModel(buffer, counter);
-            counter += VERSION_SIZE;
+            counter += MODEL_SIZE;
 
             _dev_version = SetVersion(buffer, counter);
-            counter += MODEL_SIZE;
+            counter += VERSION_SIZE;
 
             _mode = SetMode(buffer, counter);
             counter += MODE_SIZE;
@@ -510,7 +511,7 @@ namespace SolveVio.Modules
             Array.Copy(GetModel(PackageType.USB_DATA, ParamType.MODEL, _dev_model), 0, temp, counter, MODEL_SIZE);
             counter += MODEL_SIZE;
 
-            Array.Copy(GetVersion(PackageType.USB_DATA, ParamType.MODEL, _dev_version), 0, temp, counter, VERSION_SIZE);
+            Array.Copy(GetVersion(PackageType.USB_DATA, ParamType.VERSION, _dev_version), 0, temp, counter, VERSION_SIZE);
             counter += VERSION_SIZE;
 
             Array.Copy(GetMode(PackageType.USB_DATA, ParamType.MODE, _mode), 0, temp, counter, MODE_SIZE);
@@ -1216,7 +1217,7 @@ namespace SolveVio.Modules
         /// </summary>
         protected virtual void OnInputSourceChanged()
         {
-            if (_input_source == 0)
+            if (_input_source == (int)InputSourceType.ANALOG)
             {
                 MasterGainPanel = Visibility.Visible;
                 PinkNoisePanel = Visibility.Hidden;

@@ -6,6 +6,7 @@ using ParkAudio.Audio;
 using ParkAudio.Audio.Components;
 using ParkAudio.Audio.Components.ViewModels;
 using Caliburn.Micro;
+using SolveVio.Enums;
 
 namespace SolveVio.Modules
 {
@@ -284,11 +285,11 @@ namespace SolveVio.Modules
         {
             this._filters = new List<IFilter>
             {
-                new FilterViewModel(FilterState.FilterON, 4, 50, 0f, 1f),
-                new FilterViewModel(FilterState.FilterON, 4, 100, 0f, 1f),
-                new FilterViewModel(FilterState.FilterON, 4, 500, 0f, 1f),
-                new FilterViewModel(FilterState.FilterON, 4, 2000, 0f, 1f),
-                new FilterViewModel(FilterState.FilterON, 4, 5000, 0f, 1f)
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 50, 0f, 1f),
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 100, 0f, 1f),
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 500, 0f, 1f),
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 2000, 0f, 1f),
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 5000, 0f, 1f)
             };
 
             this._channel = new ChannelViewModel
@@ -354,11 +355,11 @@ namespace SolveVio.Modules
             this._channel = new ChannelViewModel();
             this._filters = new List<IFilter>
             {
-                new FilterViewModel(FilterState.FilterON, 4, 50, 0f, 1f),
-                new FilterViewModel(FilterState.FilterON, 4, 100, 0f, 1f),
-                new FilterViewModel(FilterState.FilterON, 4, 500, 0f, 1f),
-                new FilterViewModel(FilterState.FilterON, 4, 2000, 0f, 1f),
-                new FilterViewModel(FilterState.FilterON, 4, 5000, 0f, 1f)
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 50, 0f, 1f),
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 100, 0f, 1f),
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 500, 0f, 1f),
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 2000, 0f, 1f),
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 5000, 0f, 1f)
             };
 
             this.SetPresetParams(preset);
@@ -474,7 +475,7 @@ namespace SolveVio.Modules
             byte[] buf = new byte[MAXPACKETSIZE];
             
             Array.Copy(GetModel(PackageType.USB_DATA, ParamType.MODEL, this._dev_model), 0, buf, ind, MODEL_SIZE); ind = ind + MODEL_SIZE;           
-            Array.Copy(GetVersion(PackageType.USB_DATA, ParamType.MODEL, this._dev_version), 0, buf, ind, VERSION_SIZE); ind = ind + VERSION_SIZE;            
+            Array.Copy(GetVersion(PackageType.USB_DATA, ParamType.VERSION, this._dev_version), 0, buf, ind, VERSION_SIZE); ind = ind + VERSION_SIZE;            
             Array.Copy(GetMode(PackageType.USB_DATA, ParamType.MODE, this._mode), 0, buf, ind, MODE_SIZE); ind = ind + MODE_SIZE;
             Array.Copy(GetConfig(PackageType.USB_DATA, ParamType.CONFIG, this._config), 0, buf, ind, CONFIG_SIZE); ind = ind + CONFIG_SIZE;
     
@@ -1000,7 +1001,7 @@ namespace SolveVio.Modules
         /// </summary>
         protected virtual void OnInputSourceChanged()
         {
-            if (this._input_source == 0)
+            if (this._input_source == (int)InputSourceType.ANALOG)
             {
                 this.MasterGainPanel = Visibility.Visible;
                 this.PinkNoisePanel = Visibility.Hidden;

@@ -7,6 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Forms;
 using System.Collections.Generic;
 using Caliburn.Micro;
+using SolveVio.Enums;
 
 namespace SolveVio.Modules
 {
@@ -329,11 +330,11 @@ namespace SolveVio.Modules
             // boost 0, Q 1. Every packet and preset method indexes _filters[0..4].
             _filters = new List<IFilter>()
             {
-                new FilterViewModel(FilterState.FilterON,4,50,0,1),
-                new FilterViewModel(FilterState.FilterON,4,100,0,1),
-                new FilterViewModel(FilterState.FilterON,4,500,0,1),
-                new FilterViewModel(FilterState.FilterON,4,2000,0,1),
-                new FilterViewModel(FilterState.FilterON,4,5000,0,1)
+                new FilterViewModel(FilterState.FilterON,(int)EqType.PEQ,50,0,1),
+                new FilterViewModel(FilterState.FilterON,(int)EqType.PEQ,100,0,1),
+                new FilterViewModel(FilterState.FilterON,(int)EqType.PEQ,500,0,1),
+                new FilterViewModel(FilterState.FilterON,(int)EqType.PEQ,2000,0,1),
+                new FilterViewModel(FilterState.FilterON,(int)EqType.PEQ,5000,0,1)
             };
             _channel = new ChannelViewModel();
             // The channel shares this same list, so bands edited through Channel raise the
@@ -389,11 +390,11 @@ namespace SolveVio.Modules
             _channel = new ChannelViewModel();
             _filters = new List<IFilter>()
             {
-                new FilterViewModel(FilterState.FilterON,4,50,0,1),
-                new FilterViewModel(FilterState.FilterON,4,100,0,1),
-                new FilterViewModel(FilterState.FilterON,4,500,0,1),
-                new FilterViewModel(FilterState.FilterON,4,2000,0,1),
-                new FilterViewModel(FilterState.FilterON,4,5000,0,1)
+                new FilterViewModel(FilterState.FilterON,(int)EqType.PEQ,50,0,1),
+                new FilterViewModel(FilterState.FilterON,(int)EqType.PEQ,100,0,1),
+                new FilterViewModel(FilterState.FilterON,(int)EqType.PEQ,500,0,1),
+                new FilterViewModel(FilterState.FilterON,(int)EqType.PEQ,2000,0,1),
+                new FilterViewModel(FilterState.FilterON,(int)EqType.PEQ,5000,0,1)
             };
 
             SetPresetParams(preset);
@@ -457,7 +458,7 @@ namespace SolveVio.Modules
             byte[] bench = new byte[MAXPACKETSIZE];
             Array.Copy(GetModel(PackageType.USB_DATA,ParamType.MODEL, this._dev_model), 0, bench, counter, MODEL_SIZE); counter = counter + MODEL_SIZE;
             // The param id given here has no effect, because USB_DATA packets carry no id byte.
-            Array.Copy(GetVersion(PackageType.USB_DATA,ParamType.MODEL, this._dev_version), 0, bench, counter, VERSION_SIZE); counter = counter + VERSION_SIZE;
+            Array.Copy(GetVersion(PackageType.USB_DATA,ParamType.VERSION, this._dev_version), 0, bench, counter, VERSION_SIZE); counter = counter + VERSION_SIZE;
             Array.Copy(GetMode(PackageType.USB_DATA,ParamType.MODE, this._mode), 0, bench, counter, MODE_SIZE); counter = counter + MODE_SIZE;
             Array.Copy(GetConfig(PackageType.USB_DATA,ParamType.CONFIG, this._config), 0, bench, counter, CONFIG_SIZE); counter = counter + CONFIG_SIZE;
 
@@ -1036,7 +1037,7 @@ namespace SolveVio.Modules
         /// </summary>
         protected virtual void OnInputSourceChanged()
         {
-            if (_input_source == 0)
+            if (_input_source == (int)InputSourceType.ANALOG)
             {
                 MasterGainPanel = Visibility.Visible;
                 PinkNoisePanel = Visibility.Hidden;

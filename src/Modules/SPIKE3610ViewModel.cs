@@ -3,6 +3,7 @@ using ParkAudio.Audio.Components;
 using ParkAudio.Audio.Components.ViewModels;
 using System;
 using System.Windows;
+using SolveVio.Enums;
 
 namespace SolveVio.Modules
 {
@@ -246,11 +247,11 @@ namespace SolveVio.Modules
         {
             _filters = new System.Collections.Generic.List<IFilter>()
             {
-                new FilterViewModel(FilterState.FilterON, 4, 50,   0.0f, 1.0f),
-                new FilterViewModel(FilterState.FilterON, 4, 100,  0.0f, 1.0f),
-                new FilterViewModel(FilterState.FilterON, 4, 500,  0.0f, 1.0f),
-                new FilterViewModel(FilterState.FilterON, 4, 2000, 0.0f, 1.0f),
-                new FilterViewModel(FilterState.FilterON, 4, 5000, 0.0f, 1.0f),	
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 50,   0.0f, 1.0f),
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 100,  0.0f, 1.0f),
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 500,  0.0f, 1.0f),
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 2000, 0.0f, 1.0f),
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 5000, 0.0f, 1.0f),	
             };
 
             _channel = new ChannelViewModel();
@@ -316,11 +317,11 @@ namespace SolveVio.Modules
 
             _filters = new System.Collections.Generic.List<IFilter>()
             {
-                new FilterViewModel(FilterState.FilterON, 4,  50, 0.0f, 1.0f),
-                new FilterViewModel(FilterState.FilterON, 4, 100, 0.0f, 1.0f),
-                new FilterViewModel(FilterState.FilterON, 4, 500, 0.0f, 1.0f),
-                new FilterViewModel(FilterState.FilterON, 4, 2000, 0.0f, 1.0f),
-                new FilterViewModel(FilterState.FilterON, 4, 5000, 0.0f, 1.0f),	
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ,  50, 0.0f, 1.0f),
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 100, 0.0f, 1.0f),
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 500, 0.0f, 1.0f),
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 2000, 0.0f, 1.0f),
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 5000, 0.0f, 1.0f),	
             };
             SetPresetParams(preset);
             _channel.Filters = _filters;
@@ -405,7 +406,7 @@ namespace SolveVio.Modules
             Array.Copy(GetModel(PackageType.USB_DATA, ParamType.MODEL, _dev_model), 0, writeBuf, counter, MODEL_SIZE);
             counter += MODEL_SIZE;
 
-            Array.Copy(GetVersion(PackageType.USB_DATA, ParamType.MODEL, _dev_version), 0, writeBuf, counter, VERSION_SIZE);
+            Array.Copy(GetVersion(PackageType.USB_DATA, ParamType.VERSION, _dev_version), 0, writeBuf, counter, VERSION_SIZE);
             counter += VERSION_SIZE;
 
             Array.Copy(GetMode(PackageType.USB_DATA, ParamType.MODE, _mode), 0, writeBuf, counter, MODE_SIZE);
@@ -1051,7 +1052,7 @@ namespace SolveVio.Modules
             // Source 0 shows the master gain panel and drops the test noise to its minimum of -50.
             // Source 1 shows the noise panel and starts it one step above, at -49. Any other value
             // leaves panels and level untouched.
-            if (_input_source == 0)
+            if (_input_source == (int)InputSourceType.ANALOG)
             {
                 MasterGainPanel = Visibility.Visible;
                 PinkNoisePanel = Visibility.Hidden;

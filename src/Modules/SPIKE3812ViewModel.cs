@@ -2,6 +2,7 @@ using ParkAudio.Audio.Components;
 using ParkAudio.Audio.Components.ViewModels;
 using System.Collections.Generic;
 using System.Windows;
+using SolveVio.Enums;
 
 namespace SolveVio.Modules
 {
@@ -297,11 +298,11 @@ namespace SolveVio.Modules
             // GetAllParam, GetPresetParam and CheckParameters index the bands by position, so the
             // list must always hold at least five.
             _filters = new List<IFilter>() {
-                new FilterViewModel(FilterState.FilterON, 4, 50, 0.0f, 1.0f),
-                new FilterViewModel(FilterState.FilterON, 4, 100, 0.0f, 1.0f),
-                new FilterViewModel(FilterState.FilterON, 4, 500, 0.0f, 1.0f),
-                new FilterViewModel(FilterState.FilterON, 4, 2000, 0.0f, 1.0f),
-                new FilterViewModel(FilterState.FilterON, 4, 5000, 0.0f, 1.0f)
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 50, 0.0f, 1.0f),
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 100, 0.0f, 1.0f),
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 500, 0.0f, 1.0f),
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 2000, 0.0f, 1.0f),
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 5000, 0.0f, 1.0f)
             };
 
             // Channel shares this same list instance, so bands edited through the channel are the
@@ -375,11 +376,11 @@ namespace SolveVio.Modules
             _channel = new ChannelViewModel();
 
             _filters = new List<IFilter>() {
-                new FilterViewModel(FilterState.FilterON, 4, 50, 0.0f, 1.0f),
-                new FilterViewModel(FilterState.FilterON, 4, 100, 0.0f, 1.0f),
-                new FilterViewModel(FilterState.FilterON, 4, 500, 0.0f, 1.0f),
-                new FilterViewModel(FilterState.FilterON, 4, 2000, 0.0f, 1.0f),
-                new FilterViewModel(FilterState.FilterON, 4, 5000, 0.0f, 1.0f)
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 50, 0.0f, 1.0f),
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 100, 0.0f, 1.0f),
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 500, 0.0f, 1.0f),
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 2000, 0.0f, 1.0f),
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 5000, 0.0f, 1.0f)
             };
 
             // The five default bands must exist before this call, because SetPresetParams writes
@@ -494,13 +495,13 @@ namespace SolveVio.Modules
             // anywhere in this block.
             System.Array.Copy(GetModel(PackageType.USB_DATA, ParamType.MODEL, _dev_model), 0, USB_PACKET, counter, MODEL_SIZE);
             counter += MODEL_SIZE;
-            System.Array.Copy(GetVersion(PackageType.USB_DATA, ParamType.MODEL, _dev_version), 0, USB_PACKET, counter, VERSION_SIZE);
+            System.Array.Copy(GetVersion(PackageType.USB_DATA, ParamType.VERSION, _dev_version), 0, USB_PACKET, counter, VERSION_SIZE);
             counter += VERSION_SIZE;
 
             System.Array.Copy(GetMode(PackageType.USB_DATA, ParamType.MODE, _mode), 0, USB_PACKET, counter, MODE_SIZE);
             counter += MODE_SIZE;
             System.Array.Copy(GetConfig(PackageType.USB_DATA, ParamType.CONFIG, _config), 0, USB_PACKET, counter, CONFIG_SIZE);
-            counter += MODE_SIZE;
+            counter += CONFIG_SIZE;
 
             System.Array.Copy(GetDelay(PackageType.USB_DATA, ParamType.DELAY_SYS, _delay_sys.DmtValue), 0, USB_PACKET, counter, DELAY_SIZE);
             counter += DELAY_SIZE;
@@ -1127,7 +1128,7 @@ namespace SolveVio.Modules
         /// </summary>
         protected virtual void OnInputSourceChanged()
         {
-            if (_input_source == 0)
+            if (_input_source == (int)InputSourceType.ANALOG)
             {
                 MasterGainPanel = Visibility.Visible;
                 PinkNoisePanel = Visibility.Hidden;

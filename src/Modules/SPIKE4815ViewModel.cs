@@ -4,6 +4,7 @@ using System.Windows;
 using Caliburn.Micro;
 using ParkAudio.Audio.Components.ViewModels;
 using ParkAudio.Audio.Components;
+using SolveVio.Enums;
 
 namespace SolveVio.Modules
 {
@@ -88,11 +89,11 @@ namespace SolveVio.Modules
       // Create Default filters
       _filters = new List<IFilter>
         {
-          new FilterViewModel(FilterState.FilterON, 4, 50, 0, 1),
-          new FilterViewModel(FilterState.FilterON, 4, 100, 0, 1),
-          new FilterViewModel(FilterState.FilterON, 4, 500, 0, 1),
-          new FilterViewModel(FilterState.FilterON, 4, 2000, 0, 1),
-          new FilterViewModel(FilterState.FilterON, 4, 5000, 0, 1),
+          new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 50, 0, 1),
+          new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 100, 0, 1),
+          new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 500, 0, 1),
+          new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 2000, 0, 1),
+          new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 5000, 0, 1),
         };
 
       // Create Channel
@@ -169,11 +170,11 @@ namespace SolveVio.Modules
       // Create Default filters
       _filters = new List<IFilter>
         {
-          new FilterViewModel(FilterState.FilterON, 4, 50, 0, 1),
-          new FilterViewModel(FilterState.FilterON, 4, 100, 0, 1),
-          new FilterViewModel(FilterState.FilterON, 4, 500, 0, 1),
-          new FilterViewModel(FilterState.FilterON, 4, 2000, 0, 1),
-          new FilterViewModel(FilterState.FilterON, 4, 5000, 0, 1),
+          new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 50, 0, 1),
+          new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 100, 0, 1),
+          new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 500, 0, 1),
+          new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 2000, 0, 1),
+          new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 5000, 0, 1),
         };
 
       SetPresetParams(preset);
@@ -510,7 +511,7 @@ namespace SolveVio.Modules
       Array.Copy(GetModel(PackageType.USB_DATA, ParamType.MODEL, _dev_model), 0, Buffer, buf_pos, MODEL_SIZE);
       buf_pos += MODEL_SIZE;
 
-      Array.Copy(GetVersion(PackageType.USB_DATA, ParamType.MODEL, _dev_version), 0, Buffer, buf_pos, VERSION_SIZE);
+      Array.Copy(GetVersion(PackageType.USB_DATA, ParamType.VERSION, _dev_version), 0, Buffer, buf_pos, VERSION_SIZE);
       buf_pos += VERSION_SIZE;
 
       Array.Copy(GetMode(PackageType.USB_DATA, ParamType.MODE, _mode), 0, Buffer, buf_pos, MODE_SIZE);
@@ -1057,7 +1058,7 @@ namespace SolveVio.Modules
     /// </summary>
     protected virtual void OnInputSourceChanged()
     {
-      if (_input_source == 0)
+      if (_input_source == (int)InputSourceType.ANALOG)
       {
         MasterGainPanel = Visibility.Visible;
         PinkNoisePanel = Visibility.Hidden;

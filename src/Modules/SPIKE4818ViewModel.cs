@@ -4,6 +4,7 @@ using Caliburn.Micro;
 using ParkAudio.Audio.Components;
 using ParkAudio.Audio.Components.ViewModels;
 using System.Collections.Generic;
+using SolveVio.Enums;
 
 namespace SolveVio.Modules
 {
@@ -255,11 +256,11 @@ namespace SolveVio.Modules
             // reads them in.
             _filters = new List<IFilter>
             {
-                new FilterViewModel(FilterState.FilterON, 4, 50, 0.0f, 1.0f),
-                new FilterViewModel(FilterState.FilterON, 4, 100, 0.0f, 1.0f),
-                new FilterViewModel(FilterState.FilterON, 4, 500, 0.0f, 1.0f),
-                new FilterViewModel(FilterState.FilterON, 4, 2000, 0.0f, 1.0f),
-                new FilterViewModel(FilterState.FilterON, 4, 5000, 0.0f, 1.0f)
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 50, 0.0f, 1.0f),
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 100, 0.0f, 1.0f),
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 500, 0.0f, 1.0f),
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 2000, 0.0f, 1.0f),
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 5000, 0.0f, 1.0f)
             };
 
             _channel = new ChannelViewModel();
@@ -319,11 +320,11 @@ namespace SolveVio.Modules
 
             _filters = new List<IFilter>
             {
-                new FilterViewModel(FilterState.FilterON, 4, 50, 0.0f, 1.0f),
-                new FilterViewModel(FilterState.FilterON, 4, 100, 0.0f, 1.0f),
-                new FilterViewModel(FilterState.FilterON, 4, 500, 0.0f, 1.0f),
-                new FilterViewModel(FilterState.FilterON, 4, 2000, 0.0f, 1.0f),
-                new FilterViewModel(FilterState.FilterON, 4, 5000, 0.0f, 1.0f)
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 50, 0.0f, 1.0f),
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 100, 0.0f, 1.0f),
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 500, 0.0f, 1.0f),
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 2000, 0.0f, 1.0f),
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 5000, 0.0f, 1.0f)
             };
 
             // The five filters are created before this call because SetPresetParams writes into
@@ -425,7 +426,7 @@ namespace SolveVio.Modules
             byte[] buffer = new byte[MAXPACKETSIZE];
             Array.Copy(GetModel(PackageType.USB_DATA, ParamType.MODEL, _dev_model), 0, buffer, counter, MODEL_SIZE);
             counter += MODEL_SIZE;
-            Array.Copy(GetVersion(PackageType.USB_DATA, ParamType.MODEL, _dev_version), 0, buffer, counter, VERSION_SIZE);
+            Array.Copy(GetVersion(PackageType.USB_DATA, ParamType.VERSION, _dev_version), 0, buffer, counter, VERSION_SIZE);
             counter += VERSION_SIZE;
             Array.Copy(GetMode(PackageType.USB_DATA, ParamType.MODE, _mode), 0, buffer, counter, MODE_SIZE);
             counter += MODE_SIZE;
@@ -1141,7 +1142,7 @@ namespace SolveVio.Modules
             // Source 0 shows the master gain panel and drops the noise to its minimum; the pink
             // noise source shows the noise panel instead. Any other source changes neither the
             // panels nor the noise level.
-            if (_input_source == 0)
+            if (_input_source == (int)InputSourceType.ANALOG)
             {
                 MasterGainPanel = Visibility.Visible;
                 PinkNoisePanel = Visibility.Hidden;

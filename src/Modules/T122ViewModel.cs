@@ -470,7 +470,7 @@ namespace SolveVio.Modules
 			// the buffer.
 			Array.Copy(GetModel(PackageType.USB_DATA, ParamType.MODEL, _dev_model), 0, buf, counter, MODEL_SIZE);
 			counter += MODEL_SIZE;
-			Array.Copy(GetVersion(PackageType.USB_DATA, ParamType.MODEL, _dev_version), 0, buf, counter, VERSION_SIZE);
+			Array.Copy(GetVersion(PackageType.USB_DATA, ParamType.VERSION, _dev_version), 0, buf, counter, VERSION_SIZE);
 			counter += VERSION_SIZE;
 			Array.Copy(GetMode(PackageType.USB_DATA, ParamType.MODE, _mode), 0, buf, counter, MODE_SIZE);
 			counter += MODE_SIZE;
@@ -1136,7 +1136,7 @@ namespace SolveVio.Modules
 		}
 
 		/// <summary>
-		/// Only the MASTER and PINKNOISE sources change anything. Any other value leaves the panels
+		/// Only the ANALOG and PINKNOISE sources change anything. Any other value leaves the panels
 		/// and pink noise level untouched.
 		/// </summary>
 		protected virtual void OnInputSourceChanged()
@@ -1146,7 +1146,7 @@ namespace SolveVio.Modules
 				MasterGainPanel = Visibility.Visible;
 				PinkNoisePanel = Visibility.Hidden;
 
-				// Master input parks pink noise at its minimum, -50.
+				// Analog input parks pink noise at its minimum, -50.
 				PinkNoise = PINKNOISE_MIN;
 				// The PinkNoise setter skips equal values, so the flag is forced to send the level
 				// even when it has not changed.

@@ -4,6 +4,7 @@ using ParkAudio.Audio.Components.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.Windows;
+using SolveVio.Enums;
 
 namespace SolveVio.Modules
 {
@@ -295,11 +296,11 @@ namespace SolveVio.Modules
             //init filter list
             _filters = new List<IFilter>
             {
-                new FilterViewModel(FilterState.FilterON, 4, 50, 0, 1),
-                new FilterViewModel(FilterState.FilterON, 4, 100, 0, 1),
-                new FilterViewModel(FilterState.FilterON, 4, 500, 0, 1),
-                new FilterViewModel(FilterState.FilterON, 4, 2000, 0, 1),
-                new FilterViewModel(FilterState.FilterON, 4, 5000, 0, 1),
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 50, 0, 1),
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 100, 0, 1),
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 500, 0, 1),
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 2000, 0, 1),
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 5000, 0, 1),
             };
 
             //init io channels
@@ -368,11 +369,11 @@ namespace SolveVio.Modules
             // and Q 1, at 50, 100, 500, 2000 and 5000.
             _filters = new List<IFilter>
             {
-                new FilterViewModel(FilterState.FilterON, 4, 50, 0, 1),
-                new FilterViewModel(FilterState.FilterON, 4, 100, 0, 1),
-                new FilterViewModel(FilterState.FilterON, 4, 500, 0, 1),
-                new FilterViewModel(FilterState.FilterON, 4, 2000, 0, 1),
-                new FilterViewModel(FilterState.FilterON, 4, 5000, 0, 1),
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 50, 0, 1),
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 100, 0, 1),
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 500, 0, 1),
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 2000, 0, 1),
+                new FilterViewModel(FilterState.FilterON, (int)EqType.PEQ, 5000, 0, 1),
             };
             SetPresetParams(preset);
             _channel.Filters = _filters;
@@ -460,7 +461,7 @@ namespace SolveVio.Modules
 
             Array.Copy(GetModel(PackageType.USB_DATA, ParamType.MODEL, _dev_model), 0, buffer, counter, MODEL_SIZE);
             counter += MODEL_SIZE;
-            Array.Copy(GetVersion(PackageType.USB_DATA, ParamType.MODEL, _dev_version), 0, buffer, counter, VERSION_SIZE);
+            Array.Copy(GetVersion(PackageType.USB_DATA, ParamType.VERSION, _dev_version), 0, buffer, counter, VERSION_SIZE);
             counter += VERSION_SIZE;
             Array.Copy(GetMode(PackageType.USB_DATA, ParamType.MODE, _mode), 0, buffer, counter, MODE_SIZE);
             counter += MODE_SIZE;
@@ -1114,7 +1115,7 @@ namespace SolveVio.Modules
         /// </summary>
         protected virtual void OnInputSourceChanged()
         {
-            if (_input_source == 0)
+            if (_input_source == (int)InputSourceType.ANALOG)
             {
                 MasterGainPanel = Visibility.Visible;
                 PinkNoisePanel = Visibility.Hidden;
