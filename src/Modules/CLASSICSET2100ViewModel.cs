@@ -408,15 +408,15 @@ namespace SolveVio.Modules
             foreach (var item in preset)
             {
                 if (item.Param == ParamType.MODEL) _dev_model = (ModelType)item.Value;
-                else if (item.Param == ParamType.VERSION) _dev_version = (double)item.Value;
+                else if (item.Param == ParamType.VERSION) _dev_version = item.Value;
                 else if (item.Param == ParamType.MODE) _mode = (int)item.Value;
                 else if (item.Param == ParamType.CONFIG) _config = (int)item.Value;
                 else if (item.Param == ParamType.DELAY_SYS) _delay_sys.DmtValue = (float)item.Value;
                 else if (item.Param == ParamType.DELAY_SUB) _delay_sub.DmtValue = (float)item.Value;
                 else if (item.Param == ParamType.DELAY_SAT) _delay_sat.DmtValue = (float)item.Value;
-                else if (item.Param == ParamType.VOLUME_SYS) _volume_sys = (double)item.Value;
-                else if (item.Param == ParamType.VOLUME_SUB) _volume_sub = (double)item.Value;
-                else if (item.Param == ParamType.VOLUME_SAT) _volume_sat = (double)item.Value;
+                else if (item.Param == ParamType.VOLUME_SYS) _volume_sys = item.Value;
+                else if (item.Param == ParamType.VOLUME_SUB) _volume_sub = item.Value;
+                else if (item.Param == ParamType.VOLUME_SAT) _volume_sat = item.Value;
                 else if (item.Param == ParamType.EQ1)
                 {
                     if (item.SubParam == SubParamType.EQ_STATE) _filters[0].State = (FilterState)item.Value;

@@ -713,41 +713,41 @@ namespace SolveVio.Modules
             return new PresetParam[]
                        {
                             new PresetParam(ParamType.MODEL, SubParamType.NO, (double) this._dev_model),
-                            new PresetParam(ParamType.VERSION, SubParamType.NO, (double) this._dev_version),
-                            new PresetParam(ParamType.MODE, SubParamType.NO, (double) this._mode),
-                            new PresetParam(ParamType.OPTION, SubParamType.NO, (double) this._option),
-                            new PresetParam(ParamType.CONFIG, SubParamType.NO, (double) this._config),
-                            new PresetParam(ParamType.DELAY_SYS, SubParamType.NO, (double) this._delay_sys.DmtValue),
-                            new PresetParam(ParamType.DELAY_SUB, SubParamType.NO, (double) this._delay_sub.DmtValue),
-                            new PresetParam(ParamType.DELAY_SAT, SubParamType.NO, (double) this._delay_sat.DmtValue),
-                            new PresetParam(ParamType.VOLUME_SYS, SubParamType.NO, (double) this._volume_sys),
-                            new PresetParam(ParamType.VOLUME_SUB, SubParamType.NO, (double) this._volume_sub),
-                            new PresetParam(ParamType.VOLUME_SAT, SubParamType.NO, (double) this._volume_sat),
+                            new PresetParam(ParamType.VERSION, SubParamType.NO, this._dev_version),
+                            new PresetParam(ParamType.MODE, SubParamType.NO, this._mode),
+                            new PresetParam(ParamType.OPTION, SubParamType.NO, this._option),
+                            new PresetParam(ParamType.CONFIG, SubParamType.NO, this._config),
+                            new PresetParam(ParamType.DELAY_SYS, SubParamType.NO, this._delay_sys.DmtValue),
+                            new PresetParam(ParamType.DELAY_SUB, SubParamType.NO, this._delay_sub.DmtValue),
+                            new PresetParam(ParamType.DELAY_SAT, SubParamType.NO, this._delay_sat.DmtValue),
+                            new PresetParam(ParamType.VOLUME_SYS, SubParamType.NO, this._volume_sys),
+                            new PresetParam(ParamType.VOLUME_SUB, SubParamType.NO, this._volume_sub),
+                            new PresetParam(ParamType.VOLUME_SAT, SubParamType.NO, this._volume_sat),
                             new PresetParam(ParamType.EQ1, SubParamType.EQ_STATE, (double) this._filters[0].State),
-                            new PresetParam(ParamType.EQ1, SubParamType.EQ_TYPE, (double) this._filters[0].Type),
-                            new PresetParam(ParamType.EQ1, SubParamType.EQ_BOOST, (double) this._filters[0].Boost),
-                            new PresetParam(ParamType.EQ1, SubParamType.EQ_FREQ, (double) this._filters[0].Freq),
-                            new PresetParam(ParamType.EQ1, SubParamType.EQ_Q, (double) this._filters[0].Q),
+                            new PresetParam(ParamType.EQ1, SubParamType.EQ_TYPE, this._filters[0].Type),
+                            new PresetParam(ParamType.EQ1, SubParamType.EQ_BOOST, this._filters[0].Boost),
+                            new PresetParam(ParamType.EQ1, SubParamType.EQ_FREQ, this._filters[0].Freq),
+                            new PresetParam(ParamType.EQ1, SubParamType.EQ_Q, this._filters[0].Q),
                             new PresetParam(ParamType.EQ2, SubParamType.EQ_STATE, (double) this._filters[1].State),
-                            new PresetParam(ParamType.EQ2, SubParamType.EQ_TYPE, (double) this._filters[1].Type),
-                            new PresetParam(ParamType.EQ2, SubParamType.EQ_BOOST, (double) this._filters[1].Boost),
-                            new PresetParam(ParamType.EQ2, SubParamType.EQ_FREQ, (double) this._filters[1].Freq),
-                            new PresetParam(ParamType.EQ2, SubParamType.EQ_Q, (double) this._filters[1].Q),
+                            new PresetParam(ParamType.EQ2, SubParamType.EQ_TYPE, this._filters[1].Type),
+                            new PresetParam(ParamType.EQ2, SubParamType.EQ_BOOST, this._filters[1].Boost),
+                            new PresetParam(ParamType.EQ2, SubParamType.EQ_FREQ, this._filters[1].Freq),
+                            new PresetParam(ParamType.EQ2, SubParamType.EQ_Q, this._filters[1].Q),
                             new PresetParam(ParamType.EQ3, SubParamType.EQ_STATE, (double) this._filters[2].State),
-                            new PresetParam(ParamType.EQ3, SubParamType.EQ_TYPE, (double) this._filters[2].Type),
-                            new PresetParam(ParamType.EQ3, SubParamType.EQ_BOOST, (double) this._filters[2].Boost),
-                            new PresetParam(ParamType.EQ3, SubParamType.EQ_FREQ, (double) this._filters[2].Freq),
-                            new PresetParam(ParamType.EQ3, SubParamType.EQ_Q, (double) this._filters[2].Q),
+                            new PresetParam(ParamType.EQ3, SubParamType.EQ_TYPE, this._filters[2].Type),
+                            new PresetParam(ParamType.EQ3, SubParamType.EQ_BOOST, this._filters[2].Boost),
+                            new PresetParam(ParamType.EQ3, SubParamType.EQ_FREQ, this._filters[2].Freq),
+                            new PresetParam(ParamType.EQ3, SubParamType.EQ_Q, this._filters[2].Q),
                             new PresetParam(ParamType.EQ4, SubParamType.EQ_STATE, (double) this._filters[3].State),
-                            new PresetParam(ParamType.EQ4, SubParamType.EQ_TYPE, (double) this._filters[3].Type),
-                            new PresetParam(ParamType.EQ4, SubParamType.EQ_BOOST, (double) this._filters[3].Boost),
-                            new PresetParam(ParamType.EQ4, SubParamType.EQ_FREQ, (double) this._filters[3].Freq),
-                            new PresetParam(ParamType.EQ4, SubParamType.EQ_Q, (double) this._filters[3].Q),
+                            new PresetParam(ParamType.EQ4, SubParamType.EQ_TYPE, this._filters[3].Type),
+                            new PresetParam(ParamType.EQ4, SubParamType.EQ_BOOST, this._filters[3].Boost),
+                            new PresetParam(ParamType.EQ4, SubParamType.EQ_FREQ, this._filters[3].Freq),
+                            new PresetParam(ParamType.EQ4, SubParamType.EQ_Q, this._filters[3].Q),
                             new PresetParam(ParamType.EQ5, SubParamType.EQ_STATE, (double) this._filters[4].State),
-                            new PresetParam(ParamType.EQ5, SubParamType.EQ_TYPE, (double) this._filters[4].Type),
-                            new PresetParam(ParamType.EQ5, SubParamType.EQ_BOOST, (double) this._filters[4].Boost),
-                            new PresetParam(ParamType.EQ5, SubParamType.EQ_FREQ, (double) this._filters[4].Freq),
-                            new PresetParam(ParamType.EQ5, SubParamType.EQ_Q, (double) this._filters[4].Q)
+                            new PresetParam(ParamType.EQ5, SubParamType.EQ_TYPE, this._filters[4].Type),
+                            new PresetParam(ParamType.EQ5, SubParamType.EQ_BOOST, this._filters[4].Boost),
+                            new PresetParam(ParamType.EQ5, SubParamType.EQ_FREQ, this._filters[4].Freq),
+                            new PresetParam(ParamType.EQ5, SubParamType.EQ_Q, this._filters[4].Q)
                        };
         }
 
@@ -769,7 +769,7 @@ namespace SolveVio.Modules
                 }
                 else if (data.Param == ParamType.VERSION)
                 {
-                    this._dev_version = (double) data.Value;
+                    this._dev_version = data.Value;
                 }
                 else if (data.Param == ParamType.MODE)
                 {

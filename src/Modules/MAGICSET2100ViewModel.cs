@@ -575,48 +575,48 @@ namespace SolveVio.Modules
             PresetParam[] retParams = new PresetParam[35] 
                                             {
                                                 new PresetParam(ParamType.MODEL, SubParamType.NO, (double)_dev_model),
-                                                new PresetParam(ParamType.VERSION, SubParamType.NO, (double)_dev_version),
-                                                new PresetParam(ParamType.MODE, SubParamType.NO, (double)_mode),
-                                                new PresetParam(ParamType.CONFIG, SubParamType.NO, (double)_config),
+                                                new PresetParam(ParamType.VERSION, SubParamType.NO, _dev_version),
+                                                new PresetParam(ParamType.MODE, SubParamType.NO, _mode),
+                                                new PresetParam(ParamType.CONFIG, SubParamType.NO, _config),
 
-                                                new PresetParam(ParamType.DELAY_SYS, SubParamType.NO, (double)DelaySYS.DmtValue),
-                                                new PresetParam(ParamType.DELAY_SUB, SubParamType.NO, (double)DelaySUB.DmtValue),
-                                                new PresetParam(ParamType.DELAY_SAT, SubParamType.NO, (double)DelaySAT.DmtValue),
+                                                new PresetParam(ParamType.DELAY_SYS, SubParamType.NO, DelaySYS.DmtValue),
+                                                new PresetParam(ParamType.DELAY_SUB, SubParamType.NO, DelaySUB.DmtValue),
+                                                new PresetParam(ParamType.DELAY_SAT, SubParamType.NO, DelaySAT.DmtValue),
 
-                                                new PresetParam(ParamType.VOLUME_SYS, SubParamType.NO, (double)_volume_sys),
-                                                new PresetParam(ParamType.VOLUME_SUB, SubParamType.NO, (double)_volume_sub),
-                                                new PresetParam(ParamType.VOLUME_SAT, SubParamType.NO, (double)_volume_sat),
+                                                new PresetParam(ParamType.VOLUME_SYS, SubParamType.NO, _volume_sys),
+                                                new PresetParam(ParamType.VOLUME_SUB, SubParamType.NO, _volume_sub),
+                                                new PresetParam(ParamType.VOLUME_SAT, SubParamType.NO, _volume_sat),
 
                                                 new PresetParam(ParamType.EQ1, SubParamType.EQ_STATE, (double)_filters[0].State),
-                                                new PresetParam(ParamType.EQ1, SubParamType.EQ_TYPE, (double)_filters[0].Type),
-                                                new PresetParam(ParamType.EQ1, SubParamType.EQ_BOOST, (double)_filters[0].Boost),
-                                                new PresetParam(ParamType.EQ1, SubParamType.EQ_FREQ, (double)_filters[0].Freq),
-                                                new PresetParam(ParamType.EQ1, SubParamType.EQ_Q, (double)_filters[0].Q),
+                                                new PresetParam(ParamType.EQ1, SubParamType.EQ_TYPE, _filters[0].Type),
+                                                new PresetParam(ParamType.EQ1, SubParamType.EQ_BOOST, _filters[0].Boost),
+                                                new PresetParam(ParamType.EQ1, SubParamType.EQ_FREQ, _filters[0].Freq),
+                                                new PresetParam(ParamType.EQ1, SubParamType.EQ_Q, _filters[0].Q),
 
                                                 new PresetParam(ParamType.EQ2, SubParamType.EQ_STATE, (double)_filters[1].State),
-                                                new PresetParam(ParamType.EQ2, SubParamType.EQ_TYPE, (double)_filters[1].Type),
-                                                new PresetParam(ParamType.EQ2, SubParamType.EQ_BOOST, (double)_filters[1].Boost),
-                                                new PresetParam(ParamType.EQ2, SubParamType.EQ_FREQ, (double)_filters[1].Freq),
-                                                new PresetParam(ParamType.EQ2, SubParamType.EQ_Q, (double)_filters[1].Q),
+                                                new PresetParam(ParamType.EQ2, SubParamType.EQ_TYPE, _filters[1].Type),
+                                                new PresetParam(ParamType.EQ2, SubParamType.EQ_BOOST, _filters[1].Boost),
+                                                new PresetParam(ParamType.EQ2, SubParamType.EQ_FREQ, _filters[1].Freq),
+                                                new PresetParam(ParamType.EQ2, SubParamType.EQ_Q, _filters[1].Q),
 
                                                 new PresetParam(ParamType.EQ3, SubParamType.EQ_STATE, (double)_filters[2].State),
-                                                new PresetParam(ParamType.EQ3, SubParamType.EQ_TYPE, (double)_filters[2].Type),
-                                                new PresetParam(ParamType.EQ3, SubParamType.EQ_BOOST, (double)_filters[2].Boost),
-                                                new PresetParam(ParamType.EQ3, SubParamType.EQ_FREQ, (double)_filters[2].Freq),
-                                                new PresetParam(ParamType.EQ3, SubParamType.EQ_Q, (double)_filters[2].Q),
+                                                new PresetParam(ParamType.EQ3, SubParamType.EQ_TYPE, _filters[2].Type),
+                                                new PresetParam(ParamType.EQ3, SubParamType.EQ_BOOST, _filters[2].Boost),
+                                                new PresetParam(ParamType.EQ3, SubParamType.EQ_FREQ, _filters[2].Freq),
+                                                new PresetParam(ParamType.EQ3, SubParamType.EQ_Q, _filters[2].Q),
 
                                                 new PresetParam(ParamType.EQ4, SubParamType.EQ_STATE, (double)_filters[3].State),
-                                                new PresetParam(ParamType.EQ4, SubParamType.EQ_TYPE, (double)_filters[3].Type),
-                                                new PresetParam(ParamType.EQ4, SubParamType.EQ_BOOST, (double)_filters[3].Boost),
-                                                new PresetParam(ParamType.EQ4, SubParamType.EQ_FREQ, (double)_filters[3].Freq),
-                                                new PresetParam(ParamType.EQ4, SubParamType.EQ_Q, (double)_filters[3].Q),
+                                                new PresetParam(ParamType.EQ4, SubParamType.EQ_TYPE, _filters[3].Type),
+                                                new PresetParam(ParamType.EQ4, SubParamType.EQ_BOOST, _filters[3].Boost),
+                                                new PresetParam(ParamType.EQ4, SubParamType.EQ_FREQ, _filters[3].Freq),
+                                                new PresetParam(ParamType.EQ4, SubParamType.EQ_Q, _filters[3].Q),
 
 
                                                 new PresetParam(ParamType.EQ5, SubParamType.EQ_STATE, (double)_filters[4].State),
-                                                new PresetParam(ParamType.EQ5, SubParamType.EQ_TYPE, (double)_filters[4].Type),
-                                                new PresetParam(ParamType.EQ5, SubParamType.EQ_BOOST, (double)_filters[4].Boost),
-                                                new PresetParam(ParamType.EQ5, SubParamType.EQ_FREQ, (double)_filters[4].Freq),
-                                                new PresetParam(ParamType.EQ5, SubParamType.EQ_Q, (double)_filters[4].Q),
+                                                new PresetParam(ParamType.EQ5, SubParamType.EQ_TYPE, _filters[4].Type),
+                                                new PresetParam(ParamType.EQ5, SubParamType.EQ_BOOST, _filters[4].Boost),
+                                                new PresetParam(ParamType.EQ5, SubParamType.EQ_FREQ, _filters[4].Freq),
+                                                new PresetParam(ParamType.EQ5, SubParamType.EQ_Q, _filters[4].Q),
                                             };
 
               return retParams;
@@ -638,7 +638,7 @@ namespace SolveVio.Modules
                 }
                 else if (param.Param == ParamType.VERSION)
                 {
-                    _dev_version = (double)param.Value;
+                    _dev_version = param.Value;
                 }
                 else if (param.Param == ParamType.MODE)
                 {
@@ -999,7 +999,7 @@ namespace SolveVio.Modules
         /// </summary>
         byte[] GetEQ(PackageType package, ParamType param, IFilter filter)
         {
-            int iFreq = (int)(Math.Round((double)filter.Boost, 1) * 10);
+            int iFreq = (int)(Math.Round(filter.Boost, 1) * 10);
 
             byte state = (byte)filter.State;
             byte type = (byte)filter.Type;
@@ -1008,7 +1008,7 @@ namespace SolveVio.Modules
             byte iFreq1 = (byte)((iFreq >> 8) & 0xff);
             byte iFreq2 = (byte)((iFreq) & 0xff);
             // One unsigned byte of tenths, so Q can only range from 0 to 25.5.
-            byte Q = (byte)(Math.Round((double)filter.Q, 1) * 10);
+            byte Q = (byte)(Math.Round(filter.Q, 1) * 10);
 
             byte[] outresults;
 

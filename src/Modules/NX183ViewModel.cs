@@ -563,7 +563,7 @@ namespace SolveVio.Modules
                 if (preset1.Param == ParamType.MODEL)
                     _dev_model = (ModelType)((int)preset1.Value);
                 else if (preset1.Param == ParamType.VERSION)
-                    _dev_version = (double)preset1.Value;
+                    _dev_version = preset1.Value;
                 else if (preset1.Param == ParamType.MODE)
                     _mode = (int)preset1.Value;
                 else if (preset1.Param == ParamType.OPTION)

@@ -455,32 +455,32 @@ namespace SolveVio.Modules
         public byte[] GetAllParam()
         {
             int counter = 0;
-            byte[] bench = new byte[MAXPACKETSIZE];
-            Array.Copy(GetModel(PackageType.USB_DATA,ParamType.MODEL, this._dev_model), 0, bench, counter, MODEL_SIZE); counter = counter + MODEL_SIZE;
+            byte[] buffer = new byte[MAXPACKETSIZE];
+            Array.Copy(GetModel(PackageType.USB_DATA,ParamType.MODEL, this._dev_model), 0, buffer, counter, MODEL_SIZE); counter = counter + MODEL_SIZE;
             // The param id given here has no effect, because USB_DATA packets carry no id byte.
-            Array.Copy(GetVersion(PackageType.USB_DATA,ParamType.VERSION, this._dev_version), 0, bench, counter, VERSION_SIZE); counter = counter + VERSION_SIZE;
-            Array.Copy(GetMode(PackageType.USB_DATA,ParamType.MODE, this._mode), 0, bench, counter, MODE_SIZE); counter = counter + MODE_SIZE;
-            Array.Copy(GetConfig(PackageType.USB_DATA,ParamType.CONFIG, this._config), 0, bench, counter, CONFIG_SIZE); counter = counter + CONFIG_SIZE;
+            Array.Copy(GetVersion(PackageType.USB_DATA,ParamType.VERSION, this._dev_version), 0, buffer, counter, VERSION_SIZE); counter = counter + VERSION_SIZE;
+            Array.Copy(GetMode(PackageType.USB_DATA,ParamType.MODE, this._mode), 0, buffer, counter, MODE_SIZE); counter = counter + MODE_SIZE;
+            Array.Copy(GetConfig(PackageType.USB_DATA,ParamType.CONFIG, this._config), 0, buffer, counter, CONFIG_SIZE); counter = counter + CONFIG_SIZE;
 
-            Array.Copy(GetDelay(PackageType.USB_DATA,ParamType.DELAY_SYS, this._delay_sys.DmtValue), 0, bench, counter, DELAY_SIZE); counter = counter + DELAY_SIZE;
-            Array.Copy(GetDelay(PackageType.USB_DATA,ParamType.DELAY_SUB, this._delay_sub.DmtValue), 0, bench, counter, DELAY_SIZE); counter = counter + DELAY_SIZE;
-            Array.Copy(GetDelay(PackageType.USB_DATA,ParamType.DELAY_SAT, this._delay_sat.DmtValue), 0, bench, counter, DELAY_SIZE); counter = counter + DELAY_SIZE;
+            Array.Copy(GetDelay(PackageType.USB_DATA,ParamType.DELAY_SYS, this._delay_sys.DmtValue), 0, buffer, counter, DELAY_SIZE); counter = counter + DELAY_SIZE;
+            Array.Copy(GetDelay(PackageType.USB_DATA,ParamType.DELAY_SUB, this._delay_sub.DmtValue), 0, buffer, counter, DELAY_SIZE); counter = counter + DELAY_SIZE;
+            Array.Copy(GetDelay(PackageType.USB_DATA,ParamType.DELAY_SAT, this._delay_sat.DmtValue), 0, buffer, counter, DELAY_SIZE); counter = counter + DELAY_SIZE;
 
-            Array.Copy(GetVolume(PackageType.USB_DATA,ParamType.VOLUME_SYS, this._volume_sys), 0, bench, counter, VOLUME_SIZE); counter = counter + VOLUME_SIZE;
-            Array.Copy(GetVolume(PackageType.USB_DATA,ParamType.VOLUME_SUB, this._volume_sub), 0, bench, counter, VOLUME_SIZE); counter = counter + VOLUME_SIZE;
-            Array.Copy(GetVolume(PackageType.USB_DATA,ParamType.VOLUME_SAT, this._volume_sat), 0, bench, counter, VOLUME_SIZE); counter = counter + VOLUME_SIZE;
+            Array.Copy(GetVolume(PackageType.USB_DATA,ParamType.VOLUME_SYS, this._volume_sys), 0, buffer, counter, VOLUME_SIZE); counter = counter + VOLUME_SIZE;
+            Array.Copy(GetVolume(PackageType.USB_DATA,ParamType.VOLUME_SUB, this._volume_sub), 0, buffer, counter, VOLUME_SIZE); counter = counter + VOLUME_SIZE;
+            Array.Copy(GetVolume(PackageType.USB_DATA,ParamType.VOLUME_SAT, this._volume_sat), 0, buffer, counter, VOLUME_SIZE); counter = counter + VOLUME_SIZE;
 
-            Array.Copy(GetEQ(PackageType.USB_DATA,ParamType.EQ1, this._filters[0]), 0, bench, counter, EQ_SIZE); counter = counter + EQ_SIZE;
-            Array.Copy(GetEQ(PackageType.USB_DATA,ParamType.EQ2, this._filters[1]), 0, bench, counter, EQ_SIZE); counter = counter + EQ_SIZE;
-            Array.Copy(GetEQ(PackageType.USB_DATA,ParamType.EQ3, this._filters[2]), 0, bench, counter, EQ_SIZE); counter = counter + EQ_SIZE;
-            Array.Copy(GetEQ(PackageType.USB_DATA,ParamType.EQ4, this._filters[3]), 0, bench, counter, EQ_SIZE); counter = counter + EQ_SIZE;
-            Array.Copy(GetEQ(PackageType.USB_DATA,ParamType.EQ5, this._filters[4]), 0, bench, counter, EQ_SIZE); counter = counter + EQ_SIZE;
+            Array.Copy(GetEQ(PackageType.USB_DATA,ParamType.EQ1, this._filters[0]), 0, buffer, counter, EQ_SIZE); counter = counter + EQ_SIZE;
+            Array.Copy(GetEQ(PackageType.USB_DATA,ParamType.EQ2, this._filters[1]), 0, buffer, counter, EQ_SIZE); counter = counter + EQ_SIZE;
+            Array.Copy(GetEQ(PackageType.USB_DATA,ParamType.EQ3, this._filters[2]), 0, buffer, counter, EQ_SIZE); counter = counter + EQ_SIZE;
+            Array.Copy(GetEQ(PackageType.USB_DATA,ParamType.EQ4, this._filters[3]), 0, buffer, counter, EQ_SIZE); counter = counter + EQ_SIZE;
+            Array.Copy(GetEQ(PackageType.USB_DATA,ParamType.EQ5, this._filters[4]), 0, buffer, counter, EQ_SIZE); counter = counter + EQ_SIZE;
 
-            Array.Copy(GetOption(PackageType.USB_DATA,ParamType.OPTION, this._option), 0, bench, counter, OPTION_SIZE); counter = counter + OPTION_SIZE;
+            Array.Copy(GetOption(PackageType.USB_DATA,ParamType.OPTION, this._option), 0, buffer, counter, OPTION_SIZE); counter = counter + OPTION_SIZE;
 
             // Trims the scratch buffer to the bytes actually written.
             byte[] result = new byte[counter];
-            Array.Copy(bench, 0, result, 0, counter);
+            Array.Copy(buffer, 0, result, 0, counter);
             return result;
 
         }//GetAllParam
@@ -492,13 +492,13 @@ namespace SolveVio.Modules
         /// </summary>
         public PresetParam[] GetPresetParam()
         {
-            PresetParam[] bench = new PresetParam[]
+            PresetParam[] preset = new PresetParam[]
             {
                 new PresetParam(ParamType.MODEL,SubParamType.NO,(double)this._dev_model),
                 new PresetParam(ParamType.VERSION,SubParamType.NO,this._dev_version),
-                new PresetParam(ParamType.MODE,SubParamType.NO,(double)this._mode),
-                new PresetParam(ParamType.OPTION,SubParamType.NO,(double)this._option),
-                new PresetParam(ParamType.CONFIG,SubParamType.NO,(double)this._config),
+                new PresetParam(ParamType.MODE,SubParamType.NO,this._mode),
+                new PresetParam(ParamType.OPTION,SubParamType.NO,this._option),
+                new PresetParam(ParamType.CONFIG,SubParamType.NO,this._config),
 
                 new PresetParam(ParamType.DELAY_SYS,SubParamType.NO,this._delay_sys.DmtValue),
                 new PresetParam(ParamType.DELAY_SUB,SubParamType.NO,this._delay_sub.DmtValue),
@@ -527,19 +527,19 @@ namespace SolveVio.Modules
                 new PresetParam(ParamType.EQ3, SubParamType.EQ_Q, this._filters[2].Q),
 
                 new PresetParam(ParamType.EQ4, SubParamType.EQ_STATE, (double)this._filters[3].State),
-                new PresetParam(ParamType.EQ4, SubParamType.EQ_TYPE, (double)this._filters[3].Type),
+                new PresetParam(ParamType.EQ4, SubParamType.EQ_TYPE, this._filters[3].Type),
                 new PresetParam(ParamType.EQ4, SubParamType.EQ_BOOST, this._filters[3].Boost),
-                new PresetParam(ParamType.EQ4, SubParamType.EQ_FREQ, (double)this._filters[3].Freq),
-                new PresetParam(ParamType.EQ4, SubParamType.EQ_Q, (double)this._filters[3].Q),
+                new PresetParam(ParamType.EQ4, SubParamType.EQ_FREQ, this._filters[3].Freq),
+                new PresetParam(ParamType.EQ4, SubParamType.EQ_Q, this._filters[3].Q),
 
                 new PresetParam(ParamType.EQ5, SubParamType.EQ_STATE, (double)this._filters[4].State),
-                new PresetParam(ParamType.EQ5, SubParamType.EQ_TYPE, (double)this._filters[4].Type),
-                new PresetParam(ParamType.EQ5, SubParamType.EQ_BOOST, (double)this._filters[4].Boost),
-                new PresetParam(ParamType.EQ5, SubParamType.EQ_FREQ, (double)this._filters[4].Freq),
-                new PresetParam(ParamType.EQ5, SubParamType.EQ_Q, (double)this._filters[4].Q)
+                new PresetParam(ParamType.EQ5, SubParamType.EQ_TYPE, this._filters[4].Type),
+                new PresetParam(ParamType.EQ5, SubParamType.EQ_BOOST, this._filters[4].Boost),
+                new PresetParam(ParamType.EQ5, SubParamType.EQ_FREQ, this._filters[4].Freq),
+                new PresetParam(ParamType.EQ5, SubParamType.EQ_Q, this._filters[4].Q)
                 };
 
-            return bench;
+            return preset;
         }//GetPresetParam
 
         /// <summary>
@@ -747,12 +747,12 @@ namespace SolveVio.Modules
         /// </summary>
         private byte[] GetModel(PackageType package,ParamType param, ModelType model)
         {
-            byte benchModel = (byte)model;
+            byte modelByte = (byte)model;
             byte[] result;
             if(package==PackageType.USB_PARAM)
-                result = new byte[] {(byte)param,benchModel };
+                result = new byte[] {(byte)param,modelByte };
             else
-                result = new byte[] { benchModel };
+                result = new byte[] { modelByte };
             return result;
         }// GetModel()
 
@@ -761,12 +761,12 @@ namespace SolveVio.Modules
         /// </summary>
         private byte[] GetVersion(PackageType package,ParamType param, double ver)
         {
-            byte benchVer = (byte)(Convert.ToDouble(ver) * 10);
+            byte version = (byte)(ver * 10);
             byte[] result;
             if (package == PackageType.USB_PARAM)
-                result = new byte[] { (byte)param, benchVer };
+                result = new byte[] { (byte)param, version };
             else
-                result = new byte[] {  benchVer };
+                result = new byte[] {  version };
             return result;
         }// GetVersion()
 
@@ -777,9 +777,9 @@ namespace SolveVio.Modules
         /// </summary>
         private byte[] GetVolume(PackageType package,ParamType param, double volume)
         {
-            int bench = (int)(Math.Round(volume,1) * 10);
-            byte high = (byte)((bench & 0xFF00)>>8);
-            byte low = (byte)(bench & 0x00FF);
+            int vol = (int)(Math.Round(volume,1) * 10);
+            byte high = (byte)((vol & 0xFF00)>>8);
+            byte low = (byte)(vol & 0x00FF);
             byte[] result;
             if (package == PackageType.USB_PARAM)
                 result = new byte[] {(byte)param, high,low};
@@ -794,45 +794,45 @@ namespace SolveVio.Modules
         /// </summary>
         private byte[] GetDelay(PackageType package,ParamType param, double delay)
         {
-            byte benchDelay = (byte)(Math.Round(delay,1) * 10);
+            byte delayByte = (byte)(Math.Round(delay,1) * 10);
             byte[] result;
             if (package == PackageType.USB_PARAM)
-                result = new byte[] {(byte)param, benchDelay};
+                result = new byte[] {(byte)param, delayByte};
             else
-                result = new byte[] { benchDelay};
+                result = new byte[] { delayByte};
             return result;
         }// GetDelay
 
         private byte[] GetMode(PackageType package,ParamType param, int mode)
         {
-            byte benchMode = (byte)mode;
+            byte modeByte = (byte)mode;
             byte[] result;
             if (package == PackageType.USB_PARAM)
-                result = new byte[] {(byte)param, benchMode};
+                result = new byte[] {(byte)param, modeByte};
             else
-                result = new byte[] {  benchMode};
+                result = new byte[] {  modeByte};
             return result;
         }// GetMode
 
         private byte[] GetOption(PackageType package,ParamType param, int option)
         {
-            byte benchOption = (byte)option;
+            byte optionByte = (byte)option;
             byte[] result;
             if (package == PackageType.USB_PARAM)
-                result = new byte[] {(byte)param, benchOption};
+                result = new byte[] {(byte)param, optionByte};
             else
-                result = new byte[] {  benchOption};
+                result = new byte[] {  optionByte};
             return result;
         }//GetOption
 
         private byte[] GetConfig(PackageType package,ParamType param, int config)
         {
-            byte benchConfig = (byte)config;
+            byte configByte = (byte)config;
             byte[] result;
             if (package == PackageType.USB_PARAM)
-                result = new byte[] { (byte)param,benchConfig};
+                result = new byte[] { (byte)param,configByte};
             else
-                result = new byte[] { benchConfig };
+                result = new byte[] { configByte };
             return result;
         }//GetConfig
 
@@ -866,12 +866,12 @@ namespace SolveVio.Modules
         /// </summary>
         private byte[] GetPinkNoise(PackageType package, ParamType param, double value)
         {
-            byte value_bench = (byte)((int)Math.Round(value,1));
+            byte level = (byte)((int)Math.Round(value,1));
             byte[] result;
             if (package == PackageType.USB_PARAM)
-                result = new byte[] { (byte)param, value_bench};
+                result = new byte[] { (byte)param, level};
             else
-                result = new byte[] { value_bench};
+                result = new byte[] { level};
             return result;
         }// GetPinkNoise()
 
@@ -885,7 +885,7 @@ namespace SolveVio.Modules
 
         private double SetVersion(byte[] Buf, int counter)
         {
-            return Convert.ToDouble(Buf[counter]) / 10;
+            return Buf[counter] / 10.0;
         }//SetVersion
 
         /// <summary>
@@ -896,7 +896,7 @@ namespace SolveVio.Modules
         {
             byte high = Buf[counter];
             byte low = Buf[counter + 1];
-            return (double)((short)((high << 8) | low )) / 10;
+            return (short)((high << 8) | low ) / 10.0;
         }//SetVolume()
 
         /// <summary>
@@ -904,22 +904,22 @@ namespace SolveVio.Modules
         /// </summary>
         private float SetDelay(byte[] Buf, int counter)
         {
-            return Convert.ToSingle(Buf[counter]) / 10.0f;
+            return Buf[counter] / 10.0f;
         }//SetDelay()
 
         private int SetMode(byte[] Buf, int counter)
         {
-            return Convert.ToInt32(Buf[counter]);
+            return Buf[counter];
         }//SetMode
 
         private int SetOption(byte[] Buf, int counter)
         {
-            return Convert.ToInt32(Buf[counter]);
+            return Buf[counter];
         }//SetOption()
 
         private int SetConfig(byte[] Buf, int counter)
         {
-            return Convert.ToInt32(Buf[counter]);
+            return Buf[counter];
         }//SetConfig()
         private FilterState SetEQ_State(byte[] Buf, int counter)
         {
@@ -927,7 +927,7 @@ namespace SolveVio.Modules
         }//SetEQ.State()
         private int SetEQ_Type(byte[] Buf, int counter)
         {
-            return (int)Buf[counter];
+            return Buf[counter];
         }//SetEQ.Type()
         /// <summary>
         /// Unsigned, with no short cast, so 0 to 65535.
@@ -936,8 +936,7 @@ namespace SolveVio.Modules
         {
             byte highFreq = Buf[counter];
             int lowFreq = Buf[counter + 1];
-            int freq = (highFreq << 8) | lowFreq;
-            return freq;
+            return (highFreq << 8) | lowFreq;
         }//SetEQ.Freq()
         /// <summary>
         /// Signed through the short cast, as in SetVolume: 0xFF, 0xDD gives -3.5.
@@ -946,15 +945,14 @@ namespace SolveVio.Modules
         {
             byte highBoost = Buf[counter];
             int lowBoost = Buf[counter + 1];
-            float bench = (((short)((highBoost << 8) | lowBoost))) / 10.0f;
-            return bench;
+            return (short)((highBoost << 8) | lowBoost) / 10.0f;
         }//SetEQ.Boost()
         /// <summary>
         /// One byte of tenths, 0 to 25.5.
         /// </summary>
         private float SetEQ_Q(byte[] Buf, int counter)
         {
-            return Convert.ToSingle(Buf[counter]) / 10.0f;
+            return Buf[counter] / 10.0f;
         }//SetEQ.Q()
 
 

@@ -519,7 +519,7 @@ namespace SolveVio.Modules
                 }
                 else if (pm.Param == ParamType.VERSION)
                 {
-                    _dev_version = (double)pm.Value;
+                    _dev_version = pm.Value;
                 }
                 else if (pm.Param == ParamType.MODE)
                 {

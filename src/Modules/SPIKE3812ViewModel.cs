@@ -549,46 +549,46 @@ namespace SolveVio.Modules
                     new PresetParam(ParamType.MODEL, SubParamType.NO, (double)_dev_model),
                     new PresetParam(ParamType.VERSION, SubParamType.NO, _dev_version),
 
-                    new PresetParam(ParamType.MODE, SubParamType.NO, (double)_mode),
-                    new PresetParam(ParamType.CONFIG, SubParamType.NO, (double)_config),
+                    new PresetParam(ParamType.MODE, SubParamType.NO, _mode),
+                    new PresetParam(ParamType.CONFIG, SubParamType.NO, _config),
 
-                    new PresetParam(ParamType.DELAY_SYS, SubParamType.NO, (double)_delay_sys.DmtValue),
-                    new PresetParam(ParamType.DELAY_SUB, SubParamType.NO, (double)_delay_sub.DmtValue),
-                    new PresetParam(ParamType.DELAY_SAT, SubParamType.NO, (double)_delay_sat.DmtValue),
+                    new PresetParam(ParamType.DELAY_SYS, SubParamType.NO, _delay_sys.DmtValue),
+                    new PresetParam(ParamType.DELAY_SUB, SubParamType.NO, _delay_sub.DmtValue),
+                    new PresetParam(ParamType.DELAY_SAT, SubParamType.NO, _delay_sat.DmtValue),
 
                     new PresetParam(ParamType.VOLUME_SYS, SubParamType.NO, _volume_sys),
                     new PresetParam(ParamType.VOLUME_SUB, SubParamType.NO, _volume_sub),
                     new PresetParam(ParamType.VOLUME_SAT, SubParamType.NO, _volume_sat),
 
                     new PresetParam(ParamType.EQ1, SubParamType.EQ_STATE, (double)_filters[0].State),
-                    new PresetParam(ParamType.EQ1, SubParamType.EQ_TYPE, (double)_filters[0].Type),
-                    new PresetParam(ParamType.EQ1, SubParamType.EQ_BOOST, (double)_filters[0].Boost),
-                    new PresetParam(ParamType.EQ1, SubParamType.EQ_FREQ, (double)_filters[0].Freq),
-                    new PresetParam(ParamType.EQ1, SubParamType.EQ_Q, (double)_filters[0].Q),
+                    new PresetParam(ParamType.EQ1, SubParamType.EQ_TYPE, _filters[0].Type),
+                    new PresetParam(ParamType.EQ1, SubParamType.EQ_BOOST, _filters[0].Boost),
+                    new PresetParam(ParamType.EQ1, SubParamType.EQ_FREQ, _filters[0].Freq),
+                    new PresetParam(ParamType.EQ1, SubParamType.EQ_Q, _filters[0].Q),
 
                     new PresetParam(ParamType.EQ2, SubParamType.EQ_STATE, (double)_filters[1].State),
-                    new PresetParam(ParamType.EQ2, SubParamType.EQ_TYPE, (double)_filters[1].Type),
-                    new PresetParam(ParamType.EQ2, SubParamType.EQ_BOOST, (double)_filters[1].Boost),
-                    new PresetParam(ParamType.EQ2, SubParamType.EQ_FREQ, (double)_filters[1].Freq),
-                    new PresetParam(ParamType.EQ2, SubParamType.EQ_Q, (double)_filters[1].Q),
+                    new PresetParam(ParamType.EQ2, SubParamType.EQ_TYPE, _filters[1].Type),
+                    new PresetParam(ParamType.EQ2, SubParamType.EQ_BOOST, _filters[1].Boost),
+                    new PresetParam(ParamType.EQ2, SubParamType.EQ_FREQ, _filters[1].Freq),
+                    new PresetParam(ParamType.EQ2, SubParamType.EQ_Q, _filters[1].Q),
 
                     new PresetParam(ParamType.EQ3, SubParamType.EQ_STATE, (double)_filters[2].State),
-                    new PresetParam(ParamType.EQ3, SubParamType.EQ_TYPE, (double)_filters[2].Type),
-                    new PresetParam(ParamType.EQ3, SubParamType.EQ_BOOST, (double)_filters[2].Boost),
-                    new PresetParam(ParamType.EQ3, SubParamType.EQ_FREQ, (double)_filters[2].Freq),
-                    new PresetParam(ParamType.EQ3, SubParamType.EQ_Q, (double)_filters[2].Q),
+                    new PresetParam(ParamType.EQ3, SubParamType.EQ_TYPE, _filters[2].Type),
+                    new PresetParam(ParamType.EQ3, SubParamType.EQ_BOOST, _filters[2].Boost),
+                    new PresetParam(ParamType.EQ3, SubParamType.EQ_FREQ, _filters[2].Freq),
+                    new PresetParam(ParamType.EQ3, SubParamType.EQ_Q, _filters[2].Q),
 
                     new PresetParam(ParamType.EQ4, SubParamType.EQ_STATE, (double)_filters[3].State),
-                    new PresetParam(ParamType.EQ4, SubParamType.EQ_TYPE, (double)_filters[3].Type),
-                    new PresetParam(ParamType.EQ4, SubParamType.EQ_BOOST, (double)_filters[3].Boost),
-                    new PresetParam(ParamType.EQ4, SubParamType.EQ_FREQ, (double)_filters[3].Freq),
-                    new PresetParam(ParamType.EQ4, SubParamType.EQ_Q, (double)_filters[3].Q),
+                    new PresetParam(ParamType.EQ4, SubParamType.EQ_TYPE, _filters[3].Type),
+                    new PresetParam(ParamType.EQ4, SubParamType.EQ_BOOST, _filters[3].Boost),
+                    new PresetParam(ParamType.EQ4, SubParamType.EQ_FREQ, _filters[3].Freq),
+                    new PresetParam(ParamType.EQ4, SubParamType.EQ_Q, _filters[3].Q),
 
                     new PresetParam(ParamType.EQ5, SubParamType.EQ_STATE, (double)_filters[4].State),
-                    new PresetParam(ParamType.EQ5, SubParamType.EQ_TYPE, (double)_filters[4].Type),
-                    new PresetParam(ParamType.EQ5, SubParamType.EQ_BOOST, (double)_filters[4].Boost),
-                    new PresetParam(ParamType.EQ5, SubParamType.EQ_FREQ, (double)_filters[4].Freq),
-                    new PresetParam(ParamType.EQ5, SubParamType.EQ_Q, (double)_filters[4].Q)
+                    new PresetParam(ParamType.EQ5, SubParamType.EQ_TYPE, _filters[4].Type),
+                    new PresetParam(ParamType.EQ5, SubParamType.EQ_BOOST, _filters[4].Boost),
+                    new PresetParam(ParamType.EQ5, SubParamType.EQ_FREQ, _filters[4].Freq),
+                    new PresetParam(ParamType.EQ5, SubParamType.EQ_Q, _filters[4].Q)
             };
         }
 
@@ -607,7 +607,7 @@ namespace SolveVio.Modules
                 }
                 if (param.Param == ParamType.VERSION)
                 {
-                    _dev_version = (double)param.Value;
+                    _dev_version = param.Value;
                     continue;
                 }
                 if (param.Param == ParamType.MODE)
@@ -902,8 +902,8 @@ namespace SolveVio.Modules
         /// <returns></returns>
         private double SetVolume(byte[] Buf, int counter)
         {
-            short msb = (short)(Buf[counter]);
-            short lsb = (short)(Buf[counter + 1]);
+            byte msb = Buf[counter];
+            byte lsb = Buf[counter + 1];
             // The cast to short restores the sign before scaling, so 0xFF85 is -123 and decodes to
             // -12.3. Without it the same bytes would decode as 6541.3.
             return (short)((msb << 8) | lsb) / 10.0;
@@ -987,8 +987,8 @@ namespace SolveVio.Modules
         /// <returns></returns>
         private float SetEQ_Boost(byte[] Buf, int counter)
         {
-            short msb = (short)Buf[counter];
-            short lsb = (short)Buf[counter + 1];
+            byte msb = Buf[counter];
+            byte lsb = Buf[counter + 1];
             // The short cast keeps negative boosts negative, so 0xFF 0xDD is -35 and decodes to
             // -3.5.
             return (short)((msb << 8) | lsb) / 10f;

@@ -933,7 +933,7 @@ namespace SolveVio.Modules
             byte freqR = (byte)(filter.Freq & 0xFF);
             byte boostL = (byte)((boost & 0xFF00) >> 8);
             byte boostR = (byte)(boost & 0xFF);
-            byte q = (byte)(Math.Round((double)filter.Q, 1) * 10);
+            byte q = (byte)(Math.Round(filter.Q, 1) * 10);
             byte[] result;
             if (package == PackageType.USB_PARAM)
             {

@@ -521,43 +521,43 @@ namespace SolveVio.Modules
 			preset[2] = new PresetParam(ParamType.MODE, SubParamType.NO, _mode);
 			preset[3] = new PresetParam(ParamType.CONFIG, SubParamType.NO, _config);
 
-			preset[4] = new PresetParam(ParamType.DELAY_SYS, SubParamType.NO, (double)_delay_sys.DmtValue);
-			preset[5] = new PresetParam(ParamType.DELAY_SUB, SubParamType.NO, (double)_delay_sub.DmtValue);
-			preset[6] = new PresetParam(ParamType.DELAY_SAT, SubParamType.NO, (double)_delay_sat.DmtValue);
+			preset[4] = new PresetParam(ParamType.DELAY_SYS, SubParamType.NO, _delay_sys.DmtValue);
+			preset[5] = new PresetParam(ParamType.DELAY_SUB, SubParamType.NO, _delay_sub.DmtValue);
+			preset[6] = new PresetParam(ParamType.DELAY_SAT, SubParamType.NO, _delay_sat.DmtValue);
 
 			preset[7] = new PresetParam(ParamType.VOLUME_SYS, SubParamType.NO, _volume_sys);
 			preset[8] = new PresetParam(ParamType.VOLUME_SUB, SubParamType.NO, _volume_sub);
 			preset[9] = new PresetParam(ParamType.VOLUME_SAT, SubParamType.NO, _volume_sat);
 
 			preset[10] = new PresetParam(ParamType.EQ1, SubParamType.EQ_STATE, (double)(int)_filters[0].State);
-			preset[11] = new PresetParam(ParamType.EQ1, SubParamType.EQ_TYPE, (double)_filters[0].Type);
-			preset[12] = new PresetParam(ParamType.EQ1, SubParamType.EQ_BOOST, (double)_filters[0].Boost);
-			preset[13] = new PresetParam(ParamType.EQ1, SubParamType.EQ_FREQ, (double)_filters[0].Freq);
-			preset[14] = new PresetParam(ParamType.EQ1, SubParamType.EQ_Q, (double)_filters[0].Q);
+			preset[11] = new PresetParam(ParamType.EQ1, SubParamType.EQ_TYPE, _filters[0].Type);
+			preset[12] = new PresetParam(ParamType.EQ1, SubParamType.EQ_BOOST, _filters[0].Boost);
+			preset[13] = new PresetParam(ParamType.EQ1, SubParamType.EQ_FREQ, _filters[0].Freq);
+			preset[14] = new PresetParam(ParamType.EQ1, SubParamType.EQ_Q, _filters[0].Q);
 
 			preset[15] = new PresetParam(ParamType.EQ2, SubParamType.EQ_STATE, (double)(int)_filters[1].State);
-			preset[16] = new PresetParam(ParamType.EQ2, SubParamType.EQ_TYPE, (double)_filters[1].Type);
-			preset[17] = new PresetParam(ParamType.EQ2, SubParamType.EQ_BOOST, (double)_filters[1].Boost);
-			preset[18] = new PresetParam(ParamType.EQ2, SubParamType.EQ_FREQ, (double)_filters[1].Freq);
-			preset[19] = new PresetParam(ParamType.EQ2, SubParamType.EQ_Q, (double)_filters[1].Q);
+			preset[16] = new PresetParam(ParamType.EQ2, SubParamType.EQ_TYPE, _filters[1].Type);
+			preset[17] = new PresetParam(ParamType.EQ2, SubParamType.EQ_BOOST, _filters[1].Boost);
+			preset[18] = new PresetParam(ParamType.EQ2, SubParamType.EQ_FREQ, _filters[1].Freq);
+			preset[19] = new PresetParam(ParamType.EQ2, SubParamType.EQ_Q, _filters[1].Q);
 
 			preset[20] = new PresetParam(ParamType.EQ3, SubParamType.EQ_STATE, (double)(int)_filters[2].State);
-			preset[21] = new PresetParam(ParamType.EQ3, SubParamType.EQ_TYPE, (double)_filters[2].Type);
-			preset[22] = new PresetParam(ParamType.EQ3, SubParamType.EQ_BOOST, (double)_filters[2].Boost);
-			preset[23] = new PresetParam(ParamType.EQ3, SubParamType.EQ_FREQ, (double)_filters[2].Freq);
-			preset[24] = new PresetParam(ParamType.EQ3, SubParamType.EQ_Q, (double)_filters[2].Q);
+			preset[21] = new PresetParam(ParamType.EQ3, SubParamType.EQ_TYPE, _filters[2].Type);
+			preset[22] = new PresetParam(ParamType.EQ3, SubParamType.EQ_BOOST, _filters[2].Boost);
+			preset[23] = new PresetParam(ParamType.EQ3, SubParamType.EQ_FREQ, _filters[2].Freq);
+			preset[24] = new PresetParam(ParamType.EQ3, SubParamType.EQ_Q, _filters[2].Q);
 
 			preset[25] = new PresetParam(ParamType.EQ4, SubParamType.EQ_STATE, (double)(int)_filters[3].State);
-			preset[26] = new PresetParam(ParamType.EQ4, SubParamType.EQ_TYPE, (double)_filters[3].Type);
-			preset[27] = new PresetParam(ParamType.EQ4, SubParamType.EQ_BOOST, (double)_filters[3].Boost);
-			preset[28] = new PresetParam(ParamType.EQ4, SubParamType.EQ_FREQ, (double)_filters[3].Freq);
-			preset[29] = new PresetParam(ParamType.EQ4, SubParamType.EQ_Q, (double)_filters[3].Q);
+			preset[26] = new PresetParam(ParamType.EQ4, SubParamType.EQ_TYPE, _filters[3].Type);
+			preset[27] = new PresetParam(ParamType.EQ4, SubParamType.EQ_BOOST, _filters[3].Boost);
+			preset[28] = new PresetParam(ParamType.EQ4, SubParamType.EQ_FREQ, _filters[3].Freq);
+			preset[29] = new PresetParam(ParamType.EQ4, SubParamType.EQ_Q, _filters[3].Q);
 
 			preset[30] = new PresetParam(ParamType.EQ5, SubParamType.EQ_STATE, (double)(int)_filters[4].State);
-			preset[31] = new PresetParam(ParamType.EQ5, SubParamType.EQ_TYPE, (double)_filters[4].Type);
-			preset[32] = new PresetParam(ParamType.EQ5, SubParamType.EQ_BOOST, (double)_filters[4].Boost);
-			preset[33] = new PresetParam(ParamType.EQ5, SubParamType.EQ_FREQ, (double)_filters[4].Freq);
-			preset[34] = new PresetParam(ParamType.EQ5, SubParamType.EQ_Q, (double)_filters[4].Q);
+			preset[31] = new PresetParam(ParamType.EQ5, SubParamType.EQ_TYPE, _filters[4].Type);
+			preset[32] = new PresetParam(ParamType.EQ5, SubParamType.EQ_BOOST, _filters[4].Boost);
+			preset[33] = new PresetParam(ParamType.EQ5, SubParamType.EQ_FREQ, _filters[4].Freq);
+			preset[34] = new PresetParam(ParamType.EQ5, SubParamType.EQ_Q, _filters[4].Q);
 
 			return preset;
 		}
@@ -578,7 +578,7 @@ namespace SolveVio.Modules
 				}
 				else if (param.Param == ParamType.VERSION)
 				{
-					_dev_version = (double)param.Value;
+					_dev_version = param.Value;
 				}
 				else if (param.Param == ParamType.MODE)
 				{
