@@ -826,16 +826,16 @@ namespace SolveVio.Modules
         {
             // Version is sent in tenths and truncated, not rounded: 1.0 becomes 10 and 1.25
             // becomes 12.
-            byte ver2 = (byte)(ver * 10);
+            byte version = (byte)(ver * 10);
             byte[] buffer;
 
             if (package == PackageType.USB_PARAM)
             {
-                buffer = new byte[] { (byte)param, ver2 };
+                buffer = new byte[] { (byte)param, version };
             }
             else
             {
-                buffer = new byte[] { ver2 };
+                buffer = new byte[] { version };
             }
             return buffer;
         }
@@ -926,16 +926,16 @@ namespace SolveVio.Modules
             byte boost_LSB = (byte)(boost_tmp & 0X00FF);
             // Q goes out in tenths in one byte: 1.0 becomes 10 and 0.7 becomes 7. Only 0.0 to 25.5
             // fit.
-            byte num1 = (byte)(Math.Round(filter.Q, 1) * 10);
+            byte q = (byte)(Math.Round(filter.Q, 1) * 10);
             byte[] buffer;
 
             if (package == PackageType.USB_PARAM)
             {
-                buffer = new byte[] { (byte)param, state, type, frequency_MSB, frequency_LSB, boost_MSB, boost_LSB, num1 };
+                buffer = new byte[] { (byte)param, state, type, frequency_MSB, frequency_LSB, boost_MSB, boost_LSB, q };
             }
             else
             {
-                buffer = new byte[] { state, type, frequency_MSB, frequency_LSB, boost_MSB, boost_LSB, num1 };
+                buffer = new byte[] { state, type, frequency_MSB, frequency_LSB, boost_MSB, boost_LSB, q };
             }
             return buffer;
         }
@@ -976,13 +976,12 @@ namespace SolveVio.Modules
 
         double SetVolume(byte[] Buf, int counter)
         {
-            byte Data2 = Buf[counter];
-            byte Data1 = Buf[counter + 1];
+            byte volume_MSB = Buf[counter];
+            byte volume_LSB = Buf[counter + 1];
             // The cast to short sign-extends the 16-bit value, so negative levels come back
             // negative. The bytes 0xFF, 0x83 give -125 and then -12.5. Without the cast the same
             // bytes would read as 65411, that is 6541.1.
-            int tmp = (short)((Data2 << 8) | (Data1));
-            return tmp / 10.0;
+            return (short)((volume_MSB << 8) | volume_LSB) / 10.0;
         }
 
         /// <summary>
@@ -1017,18 +1016,18 @@ namespace SolveVio.Modules
         /// </summary>
         int SetEQ_Freq(byte[] Buf, int counter)
         {
-            byte Data2 = Buf[counter];
-            int Data1 = Buf[counter + 1];
-            return (Data2 << 8) | Data1;
+            byte frequency_MSB = Buf[counter];
+            int frequency_LSB = Buf[counter + 1];
+            return (frequency_MSB << 8) | frequency_LSB;
         }
 
         float SetEQ_Boost(byte[] Buf, int counter)
         {
-            byte Data2 = Buf[counter];
-            byte Data1 = Buf[counter + 1];
+            byte boost_MSB = Buf[counter];
+            byte boost_LSB = Buf[counter + 1];
             // The short cast sign-extends, so cuts read back negative: 0xFF, 0xE2 gives -30, then
             // -3.0.
-            return (short)((Data2 << 8) | Data1) / 10f;
+            return (short)((boost_MSB << 8) | boost_LSB) / 10f;
         }
         float SetEQ_Q(byte[] Buf, int counter)
         {
