@@ -803,7 +803,7 @@ namespace SolveVio.Modules
         }
         private int SetEQ_Type(byte[] Buf, int counter)
         {
-            return (int)Buf[counter];
+            return Buf[counter];
         }
         private int SetEQ_Freq(byte[] Buf, int counter)
         {

@@ -993,20 +993,20 @@ namespace SolveVio.Modules
 
         /// <summary>
         /// Block order is state, type, Freq, Boost, Q. Freq is 16 bits, high byte first. Boost is
-        /// held in iFreq as signed 16-bit tenths, high byte first. Q is one byte of tenths. Freq
+        /// held in iBoost as signed 16-bit tenths, high byte first. Q is one byte of tenths. Freq
         /// 2000 gives 0x07 0xD0, Boost -3.5 gives -35 (0xFF 0xDD), and Q 1.0 gives 10. USB_PARAM
         /// puts the ParamType byte in front, making 8 bytes.
         /// </summary>
         byte[] GetEQ(PackageType package, ParamType param, IFilter filter)
         {
-            int iFreq = (int)(Math.Round(filter.Boost, 1) * 10);
+            int iBoost = (int)(Math.Round(filter.Boost, 1) * 10);
 
             byte state = (byte)filter.State;
             byte type = (byte)filter.Type;
             byte freq1 = (byte)((filter.Freq >> 8) & 0xff);
             byte freq2 = (byte)((filter.Freq) & 0xff);
-            byte iFreq1 = (byte)((iFreq >> 8) & 0xff);
-            byte iFreq2 = (byte)((iFreq) & 0xff);
+            byte boost1 = (byte)((iBoost >> 8) & 0xff);
+            byte boost2 = (byte)((iBoost) & 0xff);
             // One unsigned byte of tenths, so Q can only range from 0 to 25.5.
             byte Q = (byte)(Math.Round(filter.Q, 1) * 10);
 
@@ -1014,11 +1014,11 @@ namespace SolveVio.Modules
 
             if (package == PackageType.USB_PARAM)
             {
-                outresults = new byte[8] { (byte)param, state, type, freq1, freq2, iFreq1, iFreq2, Q };
+                outresults = new byte[8] { (byte)param, state, type, freq1, freq2, boost1, boost2, Q };
             }
             else
             {
-                outresults = new byte[7] { state, type, freq1, freq2, iFreq1, iFreq2, Q };
+                outresults = new byte[7] { state, type, freq1, freq2, boost1, boost2, Q };
             }
 
             return outresults;
@@ -1065,8 +1065,8 @@ namespace SolveVio.Modules
         /// </summary>
         private double SetVolume(byte[] Buf, int counter)
         {
-            byte hi = (byte)Buf[counter];
-            byte lo = (byte)Buf[counter + 1];
+            byte hi = Buf[counter];
+            byte lo = Buf[counter + 1];
 
             return (short)(hi << 8 | lo) / 10.0;
         }
@@ -1104,8 +1104,8 @@ namespace SolveVio.Modules
         /// </summary>
         private int SetEQ_Freq(byte[] Buf, int counter)
         {
-            byte msb = (byte)Buf[counter];
-            byte lsb = (byte)Buf[counter + 1];
+            byte msb = Buf[counter];
+            byte lsb = Buf[counter + 1];
 
             return (msb << 8) | lsb;
         }
@@ -1115,8 +1115,8 @@ namespace SolveVio.Modules
         /// </summary>
         private float SetEQ_Boost(byte[] Buf, int counter)
         {
-            byte msb = (byte)Buf[counter];
-            byte lsb = (byte)Buf[counter + 1];
+            byte msb = Buf[counter];
+            byte lsb = Buf[counter + 1];
 
             return ((short)((msb << 8) | lsb)) / 10.0f;
         }

@@ -879,7 +879,7 @@ namespace SolveVio.Modules
        
         private int SetEQ_Type(byte[] Buf, int counter)
         {
-            return (int)Buf[counter];
+            return Buf[counter];
         }
        
         /// <summary>

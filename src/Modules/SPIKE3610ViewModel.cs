@@ -927,7 +927,7 @@ namespace SolveVio.Modules
         double SetVersion(byte[] Buf, int counter)
         {
             // The reverse of GetVersion: the byte 10 reads as 1.0.
-            return (double)(Buf[counter] / 10.0);
+            return Buf[counter] / 10.0;
         }
         double SetVolume(byte[] Buf, int counter)
         {
@@ -978,7 +978,7 @@ namespace SolveVio.Modules
         float SetEQ_Q(byte[] Buf, int counter)
         {
             // The byte 10 reads as a Q of 1.0.
-            return (float)(Buf[counter] / 10.0f);
+            return Buf[counter] / 10.0f;
         }
         //===========================================================================================================
         #region ValueChanged

@@ -1042,13 +1042,13 @@ namespace SolveVio.Modules
             byte boostL = Buf[counter];
             byte boostR = Buf[counter + 1];
             // The short cast makes boost signed: 0xFFC4 becomes -60, so the result is -6.0.
-            return (float)((short)((boostL << 8) | boostR) / 10.0f);
+            return (short)((boostL << 8) | boostR) / 10.0f;
         }
 
         private float SetEQ_Q(byte[] Buf, int counter)
         {
             // A byte of 10 gives Q 1.0.
-            return (float)(Buf[counter] / 10.0f);
+            return Buf[counter] / 10.0f;
         }
 
         #endregion PRIVATE METHODS
