@@ -558,40 +558,40 @@ namespace SolveVio.Modules
         /// </summary>
         public void SetPresetParams(PresetParam[] preset)
         {
-            foreach (PresetParam preset1 in preset)
+            foreach (PresetParam param in preset)
             {
-                if (preset1.Param == ParamType.MODEL)
-                    _dev_model = (ModelType)((int)preset1.Value);
-                else if (preset1.Param == ParamType.VERSION)
-                    _dev_version = preset1.Value;
-                else if (preset1.Param == ParamType.MODE)
-                    _mode = (int)preset1.Value;
-                else if (preset1.Param == ParamType.OPTION)
-                    _option = (int)preset1.Value;
-                else if (preset1.Param == ParamType.CONFIG)
-                    _config = (int)preset1.Value;
-                else if (preset1.Param == ParamType.DELAY_SYS)
-                    _delay_sys.DmtValue = (float)preset1.Value;
-                else if (preset1.Param == ParamType.DELAY_SUB)
-                    _delay_sub.DmtValue = (float)preset1.Value;
-                else if (preset1.Param == ParamType.DELAY_SAT)
-                    _delay_sat.DmtValue = (float)preset1.Value;
-                else if (preset1.Param == ParamType.VOLUME_SYS)
-                    _volume_sys = preset1.Value;
-                else if (preset1.Param == ParamType.VOLUME_SUB)
-                    _volume_sub = preset1.Value;
-                else if (preset1.Param == ParamType.VOLUME_SAT)
-                    _volume_sat = preset1.Value;
-                else if (preset1.Param == ParamType.EQ1)
-                    SetPresetFilter(_filters[0], preset1);
-                else if (preset1.Param == ParamType.EQ2)
-                    SetPresetFilter(_filters[1], preset1);
-                else if (preset1.Param == ParamType.EQ3)
-                    SetPresetFilter(_filters[2], preset1);
-                else if (preset1.Param == ParamType.EQ4)
-                    SetPresetFilter(_filters[3], preset1);
-                else if (preset1.Param == ParamType.EQ5)
-                    SetPresetFilter(_filters[4], preset1);
+                if (param.Param == ParamType.MODEL)
+                    _dev_model = (ModelType)((int)param.Value);
+                else if (param.Param == ParamType.VERSION)
+                    _dev_version = param.Value;
+                else if (param.Param == ParamType.MODE)
+                    _mode = (int)param.Value;
+                else if (param.Param == ParamType.OPTION)
+                    _option = (int)param.Value;
+                else if (param.Param == ParamType.CONFIG)
+                    _config = (int)param.Value;
+                else if (param.Param == ParamType.DELAY_SYS)
+                    _delay_sys.DmtValue = (float)param.Value;
+                else if (param.Param == ParamType.DELAY_SUB)
+                    _delay_sub.DmtValue = (float)param.Value;
+                else if (param.Param == ParamType.DELAY_SAT)
+                    _delay_sat.DmtValue = (float)param.Value;
+                else if (param.Param == ParamType.VOLUME_SYS)
+                    _volume_sys = param.Value;
+                else if (param.Param == ParamType.VOLUME_SUB)
+                    _volume_sub = param.Value;
+                else if (param.Param == ParamType.VOLUME_SAT)
+                    _volume_sat = param.Value;
+                else if (param.Param == ParamType.EQ1)
+                    SetPresetFilter(_filters[0], param);
+                else if (param.Param == ParamType.EQ2)
+                    SetPresetFilter(_filters[1], param);
+                else if (param.Param == ParamType.EQ3)
+                    SetPresetFilter(_filters[2], param);
+                else if (param.Param == ParamType.EQ4)
+                    SetPresetFilter(_filters[3], param);
+                else if (param.Param == ParamType.EQ5)
+                    SetPresetFilter(_filters[4], param);
             }
         }
 
@@ -690,18 +690,18 @@ namespace SolveVio.Modules
         /// Goes through the filter setters, unlike the direct field writes in SetPresetParams.
         /// Unknown sub-parameters are ignored.
         /// </summary>
-        private void SetPresetFilter(IFilter filter, PresetParam preset1)
+        private void SetPresetFilter(IFilter filter, PresetParam param)
         {
-            if (preset1.SubParam == SubParamType.EQ_STATE)
-                filter.State = (FilterState)((int)preset1.Value);
-            else if (preset1.SubParam == SubParamType.EQ_TYPE)
-                filter.Type = (int)preset1.Value;
-            else if (preset1.SubParam == SubParamType.EQ_BOOST)
-                filter.Boost = (float)preset1.Value;
-            else if (preset1.SubParam == SubParamType.EQ_FREQ)
-                filter.Freq = (int)preset1.Value;
-            else if (preset1.SubParam == SubParamType.EQ_Q)
-                filter.Q = (float)preset1.Value;
+            if (param.SubParam == SubParamType.EQ_STATE)
+                filter.State = (FilterState)((int)param.Value);
+            else if (param.SubParam == SubParamType.EQ_TYPE)
+                filter.Type = (int)param.Value;
+            else if (param.SubParam == SubParamType.EQ_BOOST)
+                filter.Boost = (float)param.Value;
+            else if (param.SubParam == SubParamType.EQ_FREQ)
+                filter.Freq = (int)param.Value;
+            else if (param.SubParam == SubParamType.EQ_Q)
+                filter.Q = (float)param.Value;
         }
 
         /// <summary>
@@ -738,12 +738,12 @@ namespace SolveVio.Modules
             // Math.Round rounds midpoints to even by default.
             Int32 vol = (Int32)(Math.Round(volume, 1) * 10);
             byte hi = (byte)((vol & 0xFF00) >> 8);
-            byte li = (byte)(vol & 0xFF);
+            byte lo = (byte)(vol & 0xFF);
             byte[] data;
             if (package == PackageType.USB_PARAM)
-                data = new byte[3] { (byte)param, hi, li };
+                data = new byte[3] { (byte)param, hi, lo };
             else
-                data = new byte[2] { hi, li };
+                data = new byte[2] { hi, lo };
             return data;
         }
 
@@ -802,17 +802,17 @@ namespace SolveVio.Modules
             // Frequency is sent as an unsigned 16-bit big-endian value. For example, 2000 goes out
             // as 0x07 0xD0.
             byte freq_hi = (byte)((filter.Freq & 0xFF00) >> 8);
-            byte freq_li = (byte)(filter.Freq & 0xFF);
+            byte freq_lo = (byte)(filter.Freq & 0xFF);
             byte gain_hi = (byte)((boost & 0xFF00) >> 8);
-            byte gain_li = (byte)(boost & 0xFF);
+            byte gain_lo = (byte)(boost & 0xFF);
             // Q is unsigned tenths in one byte, so at most 25.5. For example, 1.0 goes out as 10.
             byte q = (byte)(Math.Round(filter.Q, 1) * 10);
 
             byte[] data;
             if (package == PackageType.USB_PARAM)
-                data = new byte[8] { (byte)param, state, type, freq_hi, freq_li, gain_hi, gain_li, q };
+                data = new byte[8] { (byte)param, state, type, freq_hi, freq_lo, gain_hi, gain_lo, q };
             else
-                data = new byte[7] { state, type, freq_hi, freq_li, gain_hi, gain_li, q };
+                data = new byte[7] { state, type, freq_hi, freq_lo, gain_hi, gain_lo, q };
             return data;
         }
 
@@ -844,16 +844,14 @@ namespace SolveVio.Modules
         private double SetVolume(byte[] Buf, int counter)
         {
             byte hi = Buf[counter];
-            byte li = Buf[counter + 1];
+            byte lo = Buf[counter + 1];
             // The Int16 cast restores the sign. For example, 0xFF83 reads back as -12.5.
-            Int16 d = (Int16)((hi << 8) | li);
-            return d / 10.0;
+            return (Int16)((hi << 8) | lo) / 10.0;
         }
         private float SetDelay(byte[] Buf, int counter)
         {
-            byte value = Buf[counter];
             // Inverse of GetDelay: a byte of 15 reads back as 1.5.
-            return value / 10.0f;
+            return Buf[counter] / 10.0f;
         }
 
         private int SetMode(byte[] Buf, int counter)
@@ -888,22 +886,19 @@ namespace SolveVio.Modules
         private int SetEQ_Freq(byte[] Buf, int counter)
         {
             byte hi = Buf[counter];
-            byte li = Buf[counter + 1];
-            int result = (hi << 8) | li;
-            return result;
+            byte lo = Buf[counter + 1];
+            return (hi << 8) | lo;
         }
         private float SetEQ_Boost(byte[] Buf, int counter)
         {
             byte hi = Buf[counter];
-            byte li = Buf[counter + 1];
+            byte lo = Buf[counter + 1];
             // The Int16 cast restores the sign. For example, 0xFFDD reads back as -3.5.
-            int result = (Int16)((hi << 8) | li);
-            return result / 10.0f;
+            return (Int16)((hi << 8) | lo) / 10.0f;
         }
         private float SetEQ_Q(byte[] Buf, int counter)
         {
-            byte result = Buf[counter];
-            return result / 10.0f;
+            return Buf[counter] / 10.0f;
         }
 
  
