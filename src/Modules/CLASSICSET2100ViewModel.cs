@@ -700,41 +700,41 @@ namespace SolveVio.Modules
         private byte[] GetEQ(PackageType package, ParamType param, IFilter filter)
         {
             int _intboost = (int)(Math.Round(filter.Boost, 1) * 10);
-            byte _type_state = (byte)filter.State;
-            byte _type_type = (byte)filter.Type;
+            byte _state = (byte)filter.State;
+            byte _type = (byte)filter.Type;
             // Frequency is sent as unsigned 16-bit, so anything above 65535 loses its high bits.
-            byte _type_highfreq = (byte)((filter.Freq & 0xFF00) >> 8);
-            byte _type_lowfreq = (byte)(filter.Freq & 0x00FF);
-            byte _type_highboost = (byte)((_intboost & 0xFF00) >> 8);
-            byte _type_lowboost = (byte)(_intboost & 0x00FF);
+            byte _highfreq = (byte)((filter.Freq & 0xFF00) >> 8);
+            byte _lowfreq = (byte)(filter.Freq & 0x00FF);
+            byte _highboost = (byte)((_intboost & 0xFF00) >> 8);
+            byte _lowboost = (byte)(_intboost & 0x00FF);
             // Q is one byte of tenths, so 0.0 to 25.5 round-trips and larger values wrap.
-            byte _type_q = (byte)(Math.Round(filter.Q, 1) * 10);
+            byte _q = (byte)(Math.Round(filter.Q, 1) * 10);
             byte[] packet;
             if (package == PackageType.USB_PARAM)
             {
                 packet = new byte[]
                 {
                     (byte)param,
-                    _type_state,
-                    _type_type,
-                    _type_highfreq,
-                    _type_lowfreq,
-                    _type_highboost,
-                    _type_lowboost,
-                    _type_q,
+                    _state,
+                    _type,
+                    _highfreq,
+                    _lowfreq,
+                    _highboost,
+                    _lowboost,
+                    _q,
                 };
             }
             else
             {
                 packet = new byte[]
                 {
-                    _type_state,
-                    _type_type,
-                    _type_highfreq,
-                    _type_lowfreq,
-                    _type_highboost,
-                    _type_lowboost,
-                    _type_q,
+                    _state,
+                    _type,
+                    _highfreq,
+                    _lowfreq,
+                    _highboost,
+                    _lowboost,
+                    _q,
                 };
             }
             return packet;

@@ -1197,22 +1197,22 @@ namespace SolveVio.Modules
             // is an unsigned 16-bit big-endian integer: 2000 is sent as 0x07, 0xD0. Q is one
             // unsigned byte of tenths, so 1.0 becomes 10 and only 0 to 25.5 fits.
             int value = (int) (Math.Round(filter.Boost, 1) * 10);
-            byte iState = (byte) (int) filter.State;
+            byte iState = (byte) filter.State;
             byte iType = (byte) filter.Type;
             byte iFreqH = (byte) ((filter.Freq & 0xFF00) >> 8);
             byte iFreqL = (byte) (filter.Freq & 0x00FF);
             byte iBoostH = (byte) ((value & 0xFF00) >> 8);
             byte iBoostL = (byte) (value & 0x00FF);
-            byte iBand = (byte) (Math.Round(filter.Q, 1) * 10);
+            byte iQ = (byte) (Math.Round(filter.Q, 1) * 10);
             byte[] buffer;
 
             if (package == PackageType.USB_PARAM)
             {
-                buffer = new byte[] { (byte) param, iState, iType, iFreqH, iFreqL, iBoostH, iBoostL, iBand };
+                buffer = new byte[] { (byte) param, iState, iType, iFreqH, iFreqL, iBoostH, iBoostL, iQ };
             }
             else
             {
-                buffer = new byte[] { iState, iType, iFreqH, iFreqL, iBoostH, iBoostL, iBand };
+                buffer = new byte[] { iState, iType, iFreqH, iFreqL, iBoostH, iBoostL, iQ };
             }
 
             return buffer;

@@ -936,12 +936,12 @@ namespace SolveVio.Modules
             // The cast to short restores the sign. The bytes 0xFF and 0x85 give -123, which is
             // -12.3.
             short vol = (short)(((hi_gain) << 8) | lo_gain);
-            return (double)vol / 10.0;
+            return vol / 10.0;
         }
         float SetDelay(byte[] Buf, int counter)
         {
             // The byte 70 reads as a delay of 7.0.
-            return (float)Buf[counter] / 10.0f;
+            return Buf[counter] / 10.0f;
         }
         int SetMode(byte[] Buf, int counter)
         {
