@@ -515,7 +515,7 @@ namespace SolveVio.Modules
 		{
 			PresetParam[] preset = new PresetParam[35];
 
-			preset[0] = new PresetParam(ParamType.MODEL, SubParamType.NO, (double)(int)_dev_model);
+			preset[0] = new PresetParam(ParamType.MODEL, SubParamType.NO, (int)_dev_model);
 			preset[1] = new PresetParam(ParamType.VERSION, SubParamType.NO, _dev_version);
 
 			preset[2] = new PresetParam(ParamType.MODE, SubParamType.NO, _mode);
@@ -529,31 +529,31 @@ namespace SolveVio.Modules
 			preset[8] = new PresetParam(ParamType.VOLUME_SUB, SubParamType.NO, _volume_sub);
 			preset[9] = new PresetParam(ParamType.VOLUME_SAT, SubParamType.NO, _volume_sat);
 
-			preset[10] = new PresetParam(ParamType.EQ1, SubParamType.EQ_STATE, (double)(int)_filters[0].State);
+			preset[10] = new PresetParam(ParamType.EQ1, SubParamType.EQ_STATE, (int)_filters[0].State);
 			preset[11] = new PresetParam(ParamType.EQ1, SubParamType.EQ_TYPE, _filters[0].Type);
 			preset[12] = new PresetParam(ParamType.EQ1, SubParamType.EQ_BOOST, _filters[0].Boost);
 			preset[13] = new PresetParam(ParamType.EQ1, SubParamType.EQ_FREQ, _filters[0].Freq);
 			preset[14] = new PresetParam(ParamType.EQ1, SubParamType.EQ_Q, _filters[0].Q);
 
-			preset[15] = new PresetParam(ParamType.EQ2, SubParamType.EQ_STATE, (double)(int)_filters[1].State);
+			preset[15] = new PresetParam(ParamType.EQ2, SubParamType.EQ_STATE, (int)_filters[1].State);
 			preset[16] = new PresetParam(ParamType.EQ2, SubParamType.EQ_TYPE, _filters[1].Type);
 			preset[17] = new PresetParam(ParamType.EQ2, SubParamType.EQ_BOOST, _filters[1].Boost);
 			preset[18] = new PresetParam(ParamType.EQ2, SubParamType.EQ_FREQ, _filters[1].Freq);
 			preset[19] = new PresetParam(ParamType.EQ2, SubParamType.EQ_Q, _filters[1].Q);
 
-			preset[20] = new PresetParam(ParamType.EQ3, SubParamType.EQ_STATE, (double)(int)_filters[2].State);
+			preset[20] = new PresetParam(ParamType.EQ3, SubParamType.EQ_STATE, (int)_filters[2].State);
 			preset[21] = new PresetParam(ParamType.EQ3, SubParamType.EQ_TYPE, _filters[2].Type);
 			preset[22] = new PresetParam(ParamType.EQ3, SubParamType.EQ_BOOST, _filters[2].Boost);
 			preset[23] = new PresetParam(ParamType.EQ3, SubParamType.EQ_FREQ, _filters[2].Freq);
 			preset[24] = new PresetParam(ParamType.EQ3, SubParamType.EQ_Q, _filters[2].Q);
 
-			preset[25] = new PresetParam(ParamType.EQ4, SubParamType.EQ_STATE, (double)(int)_filters[3].State);
+			preset[25] = new PresetParam(ParamType.EQ4, SubParamType.EQ_STATE, (int)_filters[3].State);
 			preset[26] = new PresetParam(ParamType.EQ4, SubParamType.EQ_TYPE, _filters[3].Type);
 			preset[27] = new PresetParam(ParamType.EQ4, SubParamType.EQ_BOOST, _filters[3].Boost);
 			preset[28] = new PresetParam(ParamType.EQ4, SubParamType.EQ_FREQ, _filters[3].Freq);
 			preset[29] = new PresetParam(ParamType.EQ4, SubParamType.EQ_Q, _filters[3].Q);
 
-			preset[30] = new PresetParam(ParamType.EQ5, SubParamType.EQ_STATE, (double)(int)_filters[4].State);
+			preset[30] = new PresetParam(ParamType.EQ5, SubParamType.EQ_STATE, (int)_filters[4].State);
 			preset[31] = new PresetParam(ParamType.EQ5, SubParamType.EQ_TYPE, _filters[4].Type);
 			preset[32] = new PresetParam(ParamType.EQ5, SubParamType.EQ_BOOST, _filters[4].Boost);
 			preset[33] = new PresetParam(ParamType.EQ5, SubParamType.EQ_FREQ, _filters[4].Freq);
@@ -957,8 +957,7 @@ namespace SolveVio.Modules
 
 		private byte[] GetPinkNoise(PackageType package, ParamType param, double value)
 		{
-			byte data;
-			data = (byte)(int)Math.Round(value, 1);
+			byte data = (byte)(int)Math.Round(value, 1);
 
 			byte[] bdata;
 			if (package == PackageType.USB_PARAM)
@@ -1021,7 +1020,7 @@ namespace SolveVio.Modules
 
 		private int SetEQ_Type(byte[] Buf, int counter)
 		{
-			return (int)(Buf[counter]);
+			return Buf[counter];
 		}
 
 		/// <summary>
@@ -1030,8 +1029,8 @@ namespace SolveVio.Modules
 		private int SetEQ_Freq(byte[] Buf, int counter)
 		{
 			byte high = Buf[counter];
-			int low = (int)(Buf[counter + 1]);
-			return (high << 8 | low); ;
+			int low = Buf[counter + 1];
+			return (high << 8 | low);
 		}
 
 		/// <summary>
