@@ -533,9 +533,9 @@ namespace SolveVio.Modules
             // Trims the 60-byte scratch buffer to the bytes actually written, so the result is 48
             // bytes long. If the layout grew past MAXPACKETSIZE, the Array.Copy calls above would
             // throw before reaching this point.
-            byte[] newArray = new byte[counter];
-            System.Array.Copy(USB_PACKET, 0, newArray, 0, counter);
-            return newArray;
+            byte[] packet = new byte[counter];
+            System.Array.Copy(USB_PACKET, 0, packet, 0, counter);
+            return packet;
         }
 
         /// <summary>
@@ -748,12 +748,12 @@ namespace SolveVio.Modules
         {
             // Version is sent in tenths, so 1.0 becomes 10. The product is truncated rather than
             // passed through Math.Round as volume is, and it must stay within 0 to 25.5.
-            byte dbver = (byte)(ver * 10);
+            byte version = (byte)(ver * 10);
             byte[] buf;
             if (package == PackageType.USB_PARAM)
-                buf = new byte[2] { (byte)param, dbver };
+                buf = new byte[2] { (byte)param, version };
             else
-                buf = new byte[1] { dbver };
+                buf = new byte[1] { version };
             return buf;
         }
 
@@ -787,12 +787,12 @@ namespace SolveVio.Modules
         {
             // Delay is sent as unsigned tenths in one byte, so 2.5 becomes 25. Only 0 to 25.5
             // fits, and SetDelay divides by 10 to reverse it.
-            byte msb = (byte)(System.Math.Round(delay, 1) * 10);
+            byte dly = (byte)(System.Math.Round(delay, 1) * 10);
             byte[] buf;
             if (package == PackageType.USB_PARAM)
-                buf = new byte[2] { (byte)param, msb };
+                buf = new byte[2] { (byte)param, dly };
             else
-                buf = new byte[1] { msb };
+                buf = new byte[1] { dly };
             return buf;
         }
 
@@ -801,12 +801,12 @@ namespace SolveVio.Modules
         /// </summary>
         private byte[] GetMode(PackageType package, ParamType param, int mode)
         {
-            byte _mode = (byte)mode;
+            byte modeByte = (byte)mode;
             byte[] buf;
             if (package == PackageType.USB_PARAM)
-                buf = new byte[2] { (byte)param, _mode };
+                buf = new byte[2] { (byte)param, modeByte };
             else
-                buf = new byte[1] { _mode };
+                buf = new byte[1] { modeByte };
             return buf;
         }
 
@@ -815,12 +815,12 @@ namespace SolveVio.Modules
         /// </summary>
         private byte[] GetConfig(PackageType package, ParamType param, int config)
         {
-            byte _config = (byte)config;
+            byte configByte = (byte)config;
             byte[] buf;
             if (package == PackageType.USB_PARAM)
-                buf = new byte[2] { (byte)param, _config };
+                buf = new byte[2] { (byte)param, configByte };
             else
-                buf = new byte[1] { _config };
+                buf = new byte[1] { configByte };
             return buf;
         }
 
